@@ -266,7 +266,7 @@ public sealed class CatalogService
         // Sale lines are counted over the last 180 days of active sales, and the ids come back
         // ordered by number of sales. When categoryId is null, every category is included.
         var topIds = db.SaleDetails.AsNoTracking()
-            .Where(x => x.Sale != null && x.Sale.Status == DocumentStatus.Active
+            .Where(x => x.Sale != null && x.Sale.Status == SaleStatus.Active
                         && x.Sale.SaleDate >= from && x.Item != null && x.Item.IsActive
                         && (categoryId == null || x.Item.CategoryId == categoryId))
             .GroupBy(x => x.ItemId)

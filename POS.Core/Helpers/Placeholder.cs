@@ -1,0 +1,3 @@
+namespace POS.Core.Helpers;
+
+internal static class NamespaceAnchor { }
