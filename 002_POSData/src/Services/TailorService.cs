@@ -708,7 +708,7 @@ public sealed class TailorService
         var max = db.TailorOrders.Select(x => x.OrderNo).AsEnumerable()
             .Select(x => int.TryParse((x ?? "").Replace("TOR-", "", StringComparison.OrdinalIgnoreCase), out var n) ? n : 0)
             .DefaultIfEmpty(0).Max();
-        return $"TOR-{(max + 1):0001}";
+        return $"TOR-{(max + 1):0000}";
     }
 
     private static string DefaultCaption(int index)
