@@ -97,7 +97,7 @@ public sealed class SaleService
             var cashDiscount = company.DiscountEnabled ? request.Discount : 0m;
             LoyaltyProgram? activeLoyalty = null;
             if (request.Status == SaleStatus.Final)
-                activeLoyalty = db.LoyaltyPrograms.AsNoTracking().FirstOrDefault(x => x.IsActive);
+                activeLoyalty = db.LoyaltyPrograms.AsNoTracking().Where(x => x.IsActive).OrderByDescending(x => x.LoyaltyProgramId).FirstOrDefault();
 
             Sale sale;
 
