@@ -23,7 +23,7 @@ public sealed class ReportService
         // Profit is summed in memory after ToList because the SQLite provider cannot aggregate
         // decimal columns in SQL. The same pattern appears in the other month totals.
         var monthProfit = db.SaleDetails.AsNoTracking().Where(x=>monthIds.Contains(x.SaleId)).Select(x=>x.Profit).ToList().Sum();
-        // This net profit counts PartialReturn sales and subtracts returns, while MonthProfit
+        // This net profit counts returned sales and subtracts returns, while MonthProfit
         // above counts Completed sales only, so the two figures can differ for the same month.
         var pl = ProfitLoss(today.Year,today.Month);
         // First() throws if the Configurations table is empty.
@@ -168,7 +168,7 @@ public sealed class ReportService
         // Sales are taken by sale date, but returns below are taken by return date. A return
         // booked in a later month reduces that later month, not the month of the sale.
         var sales = db.Sales.Include(x=>x.Details).AsNoTracking()
-            .Where(x=>x.SaleDate>=start && x.SaleDate<end && (x.Status==SaleStatus.Completed || x.Status==SaleStatus.PartialReturn)).ToList();
+            .Where(x=>x.SaleDate>=start && x.SaleDate<end && (x.Status==SaleStatus.Completed || x.Status==SaleStatus.PartialReturn || x.Status==SaleStatus.Return)).ToList();
         var returns = db.SaleReturns.Include(x=>x.Details).Include(x=>x.Sale).ThenInclude(x=>x!.Details).AsNoTracking()
             .Where(x=>x.ReturnDate>=start && x.ReturnDate<end).ToList();
         var returnsTotal = returns.Sum(x => x.TotalAmount);

@@ -154,7 +154,7 @@ public sealed class SaleService
                 {
                     var batch = db.ItemBatches
                         .Where(x => x.ItemId == item.ItemId && x.Qty > 0)
-                        .OrderBy(x => x.ExpiryDate)
+                        .OrderBy(x => x.ExpiryDate ?? DateTime.MaxValue)
                         .FirstOrDefault();
 
                     batchId = batch?.ItemBatchId;
