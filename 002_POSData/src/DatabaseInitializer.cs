@@ -223,13 +223,13 @@ public static class DatabaseInitializer
 
     /// <summary>
     /// These flags decide which menu slugs a legacy module expands to. For example, a Pharmacy or
-    /// Wholesale business sets Medicine to true.
+    /// medicine shop sets Medicine to true, as AdminService.MenuCatalogOptions does.
     /// </summary>
     private static MenuCatalogOptions MenuOptionsFromConfig(AppConfiguration cfg) => new()
     {
         Tailor = cfg.BusinessType == Core.Enums.BusinessType.Tailor,
         Stock = Core.Enums.EnumText.TracksStock(cfg.StockMode),
-        Medicine = cfg.BusinessType is Core.Enums.BusinessType.Pharmacy or Core.Enums.BusinessType.Wholesale,
+        Medicine = cfg.BusinessType is Core.Enums.BusinessType.Pharmacy or Core.Enums.BusinessType.MedicineShop,
         EInvoice = Services.EInvoiceService.IsActive(cfg),
         OnlineSync = cfg.LicenseOnlineSyncEnabled,
     };

@@ -215,6 +215,7 @@ public sealed class AdminService
         Directory.CreateDirectory(dir);
         cfg.BackupPath = dir;
         db.SaveChanges();
+        db.Database.ExecuteSqlRaw("PRAGMA wal_checkpoint(TRUNCATE);"); // WAL mode: move committed pages into the file copied below
 
         var target = Path.Combine(dir, $"POS_{DateTime.Now:yyyy_MM_dd_HHmmss}.db");
         File.Copy(PosPaths.DatabaseFile, target, true);
@@ -224,6 +225,7 @@ public sealed class AdminService
     public ServiceResult Restore(string filePath)
     {
         if (!File.Exists(filePath)) return ServiceResult.Fail("Backup file not found.");
+        using (var db = _factory.CreateDbContext()) db.Database.ExecuteSqlRaw("PRAGMA wal_checkpoint(TRUNCATE);"); // else old WAL pages replay over the restored file
         File.Copy(filePath, PosPaths.DatabaseFile, true);
         return ServiceResult.Ok("Database restored. Restart the application.");
     }
