@@ -80,7 +80,8 @@ public class CloudSyncTests
         var first = setup.GetConfiguration();
 
         Assert.Equal(UpToDate, sync.Upload("owner-pw", owner, first).Message);
-        Assert.Equal((false, "Wrong password."), (sync.Upload("bad", owner, first).Success, sync.Upload("bad", owner, first).Message));
+        var wrong = sync.Upload("bad", owner, first);
+        Assert.Equal((false, "Wrong password."), (wrong.Success, wrong.Message));
         Assert.Equal(first.CloudLastUploadAt, setup.GetConfiguration().CloudLastUploadAt);
 
         Assert.Equal(Uploaded, sync.Upload("owner-pw", owner, first, forceFull: true).Message);
@@ -194,7 +195,8 @@ public class CloudSyncTests
         Assert.Equal("Select admin user name for auto upload.", sync.SaveAutoUpload(true, 30, " ", "owner-pw").Message);
         Assert.Equal("Enter admin password to enable auto upload.", sync.SaveAutoUpload(true, 30, Mobile, null).Message);
         Assert.False(setup.GetConfiguration().CloudAutoUploadEnabled);
-        Assert.Equal((true, ""), (sync.TryAutoUpload(setup.GetConfiguration()).Success, sync.TryAutoUpload(setup.GetConfiguration()).Message));
+        var off = sync.TryAutoUpload(setup.GetConfiguration());
+        Assert.Equal((true, ""), (off.Success, off.Message));
         Assert.Null(setup.GetConfiguration().CloudLastUploadAt);
 
         Assert.Equal("Auto upload enabled.", sync.SaveAutoUpload(true, 3, "01900000001", "cash-pw").Message);
