@@ -69,9 +69,7 @@ public static class MyInvoisStubServer
             if (idType is not ("NRIC" or "PASSPORT" or "BRN" or "ARMY") || string.IsNullOrWhiteSpace(idValue))
                 return ApiError(400, "BadArgument", "idType (NRIC, PASSPORT, BRN, ARMY) and idValue are required.");
 
-            // The stand-in has no taxpayer register: a TIN of the usual LHDN form (letter prefix
-            // and digits, e.g. C25845632020 or IG12345678901) is taken as valid.
-            return Regex.IsMatch(tin, "^[A-Z]{1,2}[0-9]{8,13}$") ? Results.Ok() : Results.NotFound();
+            return KnownTin(tin) ? Results.Ok() : Results.NotFound();
         });
 
         app.MapPost("/api/v1.0/documentsubmissions", async (HttpRequest req) =>
@@ -196,6 +194,8 @@ public static class MyInvoisStubServer
                 : null;
             if (string.IsNullOrWhiteSpace(sellerTin))
                 problems.Add(("Seller TIN is missing.", "Invoice.AccountingSupplierParty.Party.PartyIdentification"));
+            else if (!KnownTin(sellerTin))
+                problems.Add(($"Seller TIN \"{sellerTin}\" is not a registered taxpayer, check the TIN.", "Invoice.AccountingSupplierParty.Party.PartyIdentification"));
 
             var lines = inv.TryGetProperty("InvoiceLine", out var l) && l.ValueKind == JsonValueKind.Array
                 ? l.EnumerateArray().ToList()
@@ -251,6 +251,13 @@ public static class MyInvoisStubServer
                 problems.Add(($"Line taxes add up to {lineTax}, not the invoice tax {tax}.", "Invoice.InvoiceLine.TaxTotal"));
         }
     }
+
+    /// <summary>
+    /// The stand-in has no taxpayer register: a TIN of the usual LHDN form (letter prefix and
+    /// digits, e.g. C25845632020 or IG12345678901) is taken as registered, on the TIN check and
+    /// for a document's seller.
+    /// </summary>
+    private static bool KnownTin(string tin) => Regex.IsMatch(tin, "^[A-Z]{1,2}[0-9]{8,13}$");
 
     private static bool Differ(decimal a, decimal b) => Math.Abs(a - b) >= 0.005m;
 
