@@ -39,7 +39,7 @@ public sealed class LanLicenseService
                 service = "MyShopPOS-LAN-v2",
                 lanLicense = true,
                 lanEngine = 3,
-                build = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString()
+                posBuild = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString()
             });
         }
 
@@ -295,7 +295,7 @@ public sealed class LanLicenseService
         {
             success = true,
             key = config.LicenseKey,
-            licenseValidUntil = config.LicenseValidUntil!.Value,
+            validUntil = config.LicenseValidUntil!.Value,
             message,
             invoiceCode = counter.InvoiceCode,
             counterId = counter.CounterId,

@@ -630,7 +630,7 @@ public sealed class SetupService
         LicenseServerClient.ApiResult remote,
         string useKey)
     {
-        var today = remote.ValidUntil?.Date ?? DateTime.Today;
+        var today = DateTime.Today;
         config.LicenseName = name.Trim();
         config.LicenseMobile = mobile.Trim();
         config.LicenseKey = remote.Key ?? useKey;
