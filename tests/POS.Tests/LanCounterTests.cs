@@ -31,13 +31,22 @@ public class LanCounterTests
     {
         using var lan = new LanTestShops();
         lan.SetUpCounter("Counter-A");
+        var sales = lan.Counter.Get<SaleService>();
+        Assert.Equal(Invoice("C2", 1), sales.Checkout(lan.Cart(1)).Text);
         lan.Server.Get<CatalogService>().SaveItem(new POS.Core.Entities.Item { ItemCode = "B2", ItemName = "Bread", BuyPrice = 3, SalePrice = 5 });
 
         var pulled = lan.Counter.Get<SetupService>().PullLanCatalogForCounter();
         Assert.Equal("Synced from server: 2 item(s), shop «My Shop».", pulled.Message);
-        using var db = lan.Counter.Db();
-        Assert.Equal(["A1 10", "B2 5"], db.Items.OrderBy(i => i.ItemCode).Select(i => i.ItemCode + " " + i.SalePrice.ToString("0")).ToArray());
-        Assert.Equal(("KEY-1", SystemMode.Counter), (db.Configurations.Single().LicenseKey, db.Configurations.Single().SystemMode));
+        using (var db = lan.Counter.Db())
+        {
+            Assert.Equal(["A1 10", "B2 5"], db.Items.OrderBy(i => i.ItemCode).Select(i => i.ItemCode + " " + i.SalePrice.ToString("0")).ToArray());
+            Assert.Equal(("KEY-1", SystemMode.Counter), (db.Configurations.Single().LicenseKey, db.Configurations.Single().SystemMode));
+        }
+        Assert.Equal(9m, BatchQty(lan.Counter));
+
+        // The counter's invoice series goes on after the pull instead of issuing number 1 again.
+        Assert.Equal(Invoice("C2", 2), sales.Checkout(lan.Cart(1)).Text);
+        Assert.Equal([Invoice("C2", 1) + " 10.00 final", Invoice("C2", 2) + " 10.00 final"], Invoices(lan.Server));
     }
 
     [Fact]

@@ -795,6 +795,7 @@ public sealed class LanSyncService
         if (dash < 0) return;
         if (int.TryParse(serverInvoice[(dash + 1)..], out var seq))
             counter.NextInvoiceNo = Math.Max(counter.NextInvoiceNo, seq + 1);
+        counter.InvoiceYear = int.Parse(DateTime.Now.ToString("yy"));
     }
 
     private static decimal GetAvailableQty(PosDbContext db, int itemId, int? batchId)
