@@ -664,7 +664,7 @@ public sealed class LanSyncService
         if (db.AuditLogs.Any(x => x.Module == "Sale" && x.Details == tag))
         {
             var existing = db.Sales.AsNoTracking()
-                .Where(x => x.InvoiceNo.StartsWith(invoice))
+                .Where(x => x.InvoiceNo.Substring(0, invoice.Length) == invoice)
                 .Select(x => x.InvoiceNo)
                 .FirstOrDefault();
             return JsonSerializer.Serialize(new
