@@ -664,7 +664,7 @@ public sealed class LanSyncService
         if (db.AuditLogs.Any(x => x.Module == "Sale" && x.Details == tag))
         {
             var existing = db.Sales.AsNoTracking()
-                .Where(x => x.InvoiceNo.StartsWith(invoice, StringComparison.Ordinal))
+                .Where(x => x.InvoiceNo.Substring(0, invoice.Length) == invoice)
                 .Select(x => x.InvoiceNo)
                 .FirstOrDefault();
             return JsonSerializer.Serialize(new
@@ -795,6 +795,7 @@ public sealed class LanSyncService
         if (dash < 0) return;
         if (int.TryParse(serverInvoice[(dash + 1)..], out var seq))
             counter.NextInvoiceNo = Math.Max(counter.NextInvoiceNo, seq + 1);
+        counter.InvoiceYear = int.Parse(DateTime.Now.ToString("yy"));
     }
 
     private static decimal GetAvailableQty(PosDbContext db, int itemId, int? batchId)
