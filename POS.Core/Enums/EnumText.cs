@@ -10,14 +10,7 @@ public static class EnumText
     /// <summary>Barcode type as written in the item CSV ("Normal" / "Weight").</summary>
     public static string Barcode(BarcodeType type) => type == BarcodeType.Weight ? "Weight" : "Normal";
 
-    public static string EInvoiceStatus(EInvoiceState status) => status switch
-    {
-        EInvoiceState.Pending => "Pending",
-        EInvoiceState.Validated => "Validated",
-        EInvoiceState.Rejected => "Rejected",
-        EInvoiceState.Failed => "Failed",
-        _ => status.ToString(),
-    };
+    public static string EInvoiceStatus(EInvoiceState status) => status.ToString();
 
     /// <summary>The stage after this one, or null once delivered.</summary>
     public static TailorOrderStatus? NextTailorStatus(this TailorOrderStatus status) => status switch
@@ -29,13 +22,5 @@ public static class EnumText
         _ => null,
     };
 
-    public static string TailorStatus(this TailorOrderStatus status) => status switch
-    {
-        TailorOrderStatus.Pending => "Pending",
-        TailorOrderStatus.Cutting => "Cutting",
-        TailorOrderStatus.Sewing => "Sewing",
-        TailorOrderStatus.Ready => "Ready",
-        TailorOrderStatus.Delivered => "Delivered",
-        _ => status.ToString(),
-    };
+    public static string TailorStatus(this TailorOrderStatus status) => status.ToString();
 }
