@@ -134,9 +134,8 @@ namespace POS.Data
                 foreach (var prop in ent.GetProperties()
                              .Where(p => p.ClrType == typeof(decimal) || p.ClrType == typeof(decimal?)))
                 {
-                    // Precision 18, scale 2 means amounts keep two decimals; a value such as
-                    // 12.345 is stored rounded to two places, so rates or quantities needing more
-                    // digits lose them.
+                    // SQLite keeps decimals as TEXT: the scale names the column type and does not
+                    // round what is saved, so a rate or quantity such as 12.345 keeps its digits.
                     prop.SetPrecision(18);
                     prop.SetScale(2);
                 }

@@ -48,7 +48,7 @@ public class ItemCsvTests
         // Header names are matched trimmed, case-insensitive and by their other names; a BOM is skipped.
         var csv = "\uFEFF item name , SKU ,BARCODE,Type,Barcode Type,category,Sale\n"
             + "sugar 1KG,itm0041,,,,,95\n"                  // row 2: update by code (name case ignored)
-            + "Oil 1L,,222,,,Grocery,185\n"                 // row 3: blank code, matched by barcode
+            + "Oil 1L,(Item 3),222,,,Grocery,185\n"         // row 3: auto code, matched by barcode, keeps OIL1
             + "Rice 5kg,Auto,,med,Normal,Grains,400\n"      // row 4: auto code after ITM0041
             + "Salt,(Item 5),,,Weight,,20\n"                // row 5: auto code, so no weight barcode
             + "Flour,OIL1,,,,,60\n"                         // row 6: a code of another name: a new item

@@ -74,6 +74,14 @@ public class LoyaltyTests
         var page = loyalty.GetCustomerBalancePage("1711", 7, 5);
         Assert.Equal((1, 1, "Rahim"), (page.Total, page.Page, page.Rows.Single().CustomerName));
         Assert.Equal((0, 1), (loyalty.GetCustomerBalancePage("nobody", 1, 10).Total, loyalty.GetCustomerBalancePage("nobody", 1, 10).Page));
+
+        // The report has every customer, not one page of 500.
+        using (var db = shop.Db())
+        {
+            db.LoyaltyPointEntries.AddRange(Enumerable.Range(1000, 500).Select(i => new LoyaltyPointEntry { CustomerId = i, Points = 1, CreatedAt = DateTime.Now }));
+            db.SaveChanges();
+        }
+        Assert.Equal(501, loyalty.GetCustomerBalanceReport().Count);
     }
 
     [Fact]
@@ -120,11 +128,12 @@ public class LoyaltyTests
         sale = shop.Get<SaleService>().GetSale(Sell(s, 3, redeem: 20, discount: 50).Id!.Value)!;
         Assert.Equal((5m, 70m, 264.5m), (sale.LoyaltyPointsEarned, sale.Discount, sale.GrandTotal));
 
-        // Earned points count until midnight ten days on; the redeemed points stay spent.
+        // Earned points count until midnight ten days on; the 20 redeemed came out of the 22, so only
+        // the 2 left and the 5 lapse.
         var lapse = DateTime.Today.AddDays(10);
         Assert.Equal(7m, loyalty.GetBalance(s.Customer));
         Assert.Equal(7m, loyalty.GetBalance(s.Customer, lapse.AddSeconds(-1)));
-        Assert.Equal(-20m, loyalty.GetBalance(s.Customer, lapse));
+        Assert.Equal(0m, loyalty.GetBalance(s.Customer, lapse));
 
         // A return of 600 against a base of 900 would take floor(22 * 600 / 900) = 14; a later return of
         // the other 4 (400) takes floor(9.78) = 9, capped at the 8 left of the 22.

@@ -80,6 +80,10 @@ public class PromotionTests
         Assert.True(ps.Save(got, new[] { new PromotionSlab { FromValue = 0, BenefitType = "FREE", FreeItemId = b, FreeQty = 2 } }, []).Success);
         got = ps.Get(id)!;
         Assert.Equal(("PR0001", "Summer 2", "FREE_ITEM", 0), (got.Code, got.Name, Assert.Single(got.Slabs).BenefitType, got.Products.Count));
+
+        // A code typed by hand is not drawn again for a blank one.
+        Assert.True(ps.Save(new Promotion { Code = "PR0005", Name = "Typed", StartDate = Today, EndDate = Today }, [], []).Success);
+        Assert.Equal("PR0006", ps.NextCode());
     }
 
     [Fact]
@@ -138,6 +142,11 @@ public class PromotionTests
         }, []);
         Save(shop, "ByQty", 2, new[] { new PromotionSlab { FromValue = 10, BenefitType = "FREE_ITEM", FreeItemId = b, FreeQty = 1 } }, [], "qty");
         Save(shop, "Empty", 3, new[] { new PromotionSlab { FromValue = 0, BenefitType = "PERCENT", DiscountPct = 0 } }, []);
+        Save(shop, "QtyBill", 4, new[]
+        {
+            new PromotionSlab { FromValue = 30, ToValue = 39, BenefitType = "PERCENT", DiscountPct = 10 },
+            new PromotionSlab { FromValue = 40, BenefitType = "FIXED", DiscountAmount = 100 },
+        }, [], "qty");
         var promos = shop.Get<PromotionService>().GetActiveForSale();
 
         (string?, decimal, int?, decimal) Apply(params CartLine[] cart)
@@ -154,5 +163,8 @@ public class PromotionTests
         Assert.Equal(((string?)null, 0m, (int?)null, 0m), Apply(Line(a, 2, 40)));
         // 12 units reach the higher priority quantity slab.
         Assert.Equal(("ByQty", 0m, (int?)b, 1m), Apply(Line(a, 12, 1)));
+        // A quantity slab takes its percent or fixed benefit off the bill value: 10% of 60, and 100 of 200.
+        Assert.Equal(("QtyBill", 6m, (int?)null, 0m), Apply(Line(a, 30, 2)));
+        Assert.Equal(("QtyBill", 100m, (int?)null, 0m), Apply(Line(a, 40, 5)));
     }
 }

@@ -54,7 +54,7 @@ public class ReportAccountsTests
             s.Reports.GetAllMonthlyExpenseRows(y, m).Select(r => (r.RefNo, r.Title, r.Remarks, r.Amount)));
 
         Assert.Equal(new[] { ("Rice", 3m, 150m, 54m), ("Milk", 3m, 29m, 8m) }, s.Reports.ItemWiseProfit(DateTime.Today, DateTime.Today));
-        // EARLY: 4 - 3 - 2 + 2 + 1 = 2 left, within 90 days; LATE is 200 days out.
+        // EARLY: 4 - 3 - 1 + 1 + 1 = 2 left (C's second Milk came from LATE and went back there), within 90 days; LATE is 200 days out.
         var expiry = Assert.Single(s.Reports.Expiry(90));
         Assert.Equal(("Milk", "EARLY", 2m), (expiry.ItemName, expiry.BatchNo, expiry.Qty));
         Assert.Equal(new[] { "NOEXP", "EARLY", "LATE" }, s.Reports.Batches().Select(b => b.BatchNo));

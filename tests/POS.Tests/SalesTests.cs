@@ -38,6 +38,10 @@ public class SalesTests
         Assert.Equal(sale.SaleId, Assert.Single(s.Sales.GetSales(DateTime.Today, DateTime.Today)).SaleId);
         Assert.Empty(s.Sales.GetSales(status: SaleStatus.Hold));
         Assert.Empty(s.Sales.GetSales(DateTime.Today.AddDays(1)));
+
+        // A line over the first batch's stock takes the rest from the next batch by expiry: 1 from EARLY, 4 from LATE.
+        Ok(s.Sell(Line(s.Milk, 5, 10)));
+        Assert.Equal((0m, 26m, 20m), (s.Batch("EARLY").Qty, s.Batch("LATE").Qty, s.Batch("NOEXP").Qty));
     }
 
     [Fact]
@@ -98,6 +102,7 @@ public class SalesTests
         var early = s.Batch("EARLY").ItemBatchId;
         // Rice has 8 in the ledger; a chosen batch counts alone (EARLY has 4 of Milk's 54).
         Assert.Equal("Insufficient stock for Rice.", s.Sell(Line(s.Rice, 9, 50)).Message);
+        Assert.Equal("Insufficient stock for Rice.", s.Sell(Line(s.Rice, 5, 50), Line(s.Rice, 4, 50)).Message);
         Assert.Equal("Insufficient stock for Milk.", s.Sell(Line(s.Milk, 5, 10, batch: early)).Message);
         Ok(s.Sell(Line(s.Milk, 4, 10, batch: early)));
         Assert.Equal(0m, s.Batch("EARLY").Qty);
@@ -154,10 +159,12 @@ public class SalesTests
         Assert.Equal((10m, "Rahim", SaleStatus.Final), (ret.TotalAmount, ret.Sale!.Customer!.CustomerName, s.Sales.GetSale(sale.SaleId)!.Status));
         Assert.Equal(2m, s.Batch("EARLY").Qty);
         Assert.Equal("Invalid return quantity.", s.Sales.ReturnSale(sale.SaleId, null, new[] { (s.Milk.ItemId, 4m) }).Message);
+        // With 1 of the 3 back already, 3 more is over what was sold.
+        Assert.Equal("Invalid return quantity.", s.Sales.ReturnSale(sale.SaleId, null, new[] { (s.Milk.ItemId, 3m) }).Message);
 
-        // The rest in a second return: earlier returns are not counted, so the sale stays Final.
+        // The rest in a second return: with the earlier return every line is back, so the sale is Return.
         var rest = Ok(s.Sales.ReturnSale(sale.SaleId, null, new[] { (s.Milk.ItemId, 2m), (s.Rice.ItemId, 2m) }));
-        Assert.Equal((120m, SaleStatus.Final), (s.Sales.GetSaleReturn(rest.Id!.Value)!.TotalAmount, s.Sales.GetSale(sale.SaleId)!.Status));
+        Assert.Equal((120m, SaleStatus.Return), (s.Sales.GetSaleReturn(rest.Id!.Value)!.TotalAmount, s.Sales.GetSale(sale.SaleId)!.Status));
         Assert.Equal((4m, 8m), (s.Batch("EARLY").Qty, s.Stock.Available(s.Rice.ItemId)));
 
         // One return covering every line in full marks the sale Return, and it cannot be returned again.

@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using POS.Core.Entities;
 using POS.Core.Enums;
 using POS.Core.Models;
+using POS.Core.Security;
 using POS.Data;
 using POS.Data.Services;
 
@@ -19,7 +20,7 @@ public class UsersMenuTests
         Assert.Equal("User saved.", admin.SaveUser(new User { FullName = "Rina", Mobile = " 01911000001 " }, "pass1",
             new[] { "sale", "SALE", " dashboard ", "tailor-orders", "nope" }).Message);
         var rina = admin.Users().Single();
-        Assert.Equal(("01911000001", "01911000001", "Cashier", "pass1"), (rina.UserName, rina.Mobile, rina.Role?.RoleName, rina.LoginPassword));
+        Assert.Equal(("01911000001", "01911000001", "Cashier", true), (rina.UserName, rina.Mobile, rina.Role?.RoleName, PasswordHasher.Verify("pass1", rina.LoginPassword)));
         Assert.Equal(new[] { "dashboard", "sale" }, admin.GetUserMenuSlugs(rina.UserId).Order());
 
         Assert.True(admin.SaveUser(new User { UserId = rina.UserId, FullName = " Rina Akter ", Mobile = "01911000009",
@@ -130,7 +131,7 @@ public class UsersMenuTests
         Assert.Null(setup.Login("01911000001", "pass1"));
         var me = setup.Login("01911000001", "7777");
         Assert.Equal(new byte[] { 1, 2, 3 }, me?.Photo);
-        Assert.Equal(("Dark", "7777"), (me?.Theme, me?.LoginPassword));
+        Assert.Equal(("Dark", true), (me?.Theme, PasswordHasher.Verify("7777", me?.LoginPassword)));
         Assert.Equal("User not found.", admin.SaveOwnTheme(99, "Dark").Message);
     }
 

@@ -112,7 +112,7 @@ public sealed class AdminService
         {
             if (string.IsNullOrWhiteSpace(newPassword)) return ServiceResult.Fail("Password is required for a new user.");
             user.PasswordHash = PasswordHasher.Hash(newPassword);
-            user.LoginPassword = newPassword.Trim();
+            user.LoginPassword = PasswordHasher.Hash(newPassword.Trim());
             if (user.AllowMobileApp && string.IsNullOrWhiteSpace(mobile))
                 return ServiceResult.Fail("Mobile is required when mobile app access is enabled.");
             db.Users.Add(user);
@@ -135,7 +135,7 @@ public sealed class AdminService
         if (!string.IsNullOrWhiteSpace(newPassword))
         {
             existing.PasswordHash = PasswordHasher.Hash(newPassword);
-            existing.LoginPassword = newPassword.Trim();
+            existing.LoginPassword = PasswordHasher.Hash(newPassword.Trim());
         }
         db.SaveChanges();
         if (menuSlugs != null)
@@ -273,8 +273,8 @@ public sealed class AdminService
         if (u == null) return false;
         var plain = (password ?? "").Trim();
         if (plain.Length == 0) return false;
-        if (!string.IsNullOrWhiteSpace(u.LoginPassword))
-            return string.Equals(plain, u.LoginPassword!.Trim(), StringComparison.Ordinal);
+        if (!string.IsNullOrWhiteSpace(u.LoginPassword) && PasswordHasher.Verify(plain, u.LoginPassword!.Trim()))
+            return true;
         return PasswordHasher.Verify(plain, u.PasswordHash);
     }
 
@@ -622,7 +622,7 @@ public sealed class AdminService
         var u = db.Users.FirstOrDefault(x => x.UserId == userId);
         if (u == null) return ServiceResult.Fail("User not found.");
         u.PasswordHash = PasswordHasher.Hash(newPassword.Trim());
-        u.LoginPassword = newPassword.Trim();
+        u.LoginPassword = PasswordHasher.Hash(newPassword.Trim());
         db.SaveChanges();
         return ServiceResult.Ok("Password changed.");
     }

@@ -722,10 +722,10 @@ public sealed class CatalogService
             else result.Updated++;
 
             if (!string.IsNullOrWhiteSpace(name)) existing.ItemName = name;
-            // When an existing item was matched by barcode and the row carries a different code,
-            // this renames the item. The rename is refused when that code already belongs to
+            // A real code that differs from the matched item's renames the item (a blank or auto
+            // code keeps it). The rename is refused when that code already belongs to
             // another item, and the old code is kept with an error.
-            if (!string.IsNullOrWhiteSpace(code) && !code.Equals(existing.ItemCode, StringComparison.OrdinalIgnoreCase))
+            if (codeReal && !code.Equals(existing.ItemCode, StringComparison.OrdinalIgnoreCase))
             {
                 if (byCode.TryGetValue(code, out var owner) && owner != existing)
                     result.Errors.Add($"Row {rowNo}: Item code {code} already used, kept {existing.ItemCode}.");

@@ -71,20 +71,40 @@ public sealed class LoyaltyService
     {
         var now = asOf ?? DateTime.Now;
         using var db = _factory.CreateDbContext();
-        // The expiry filter and the decimal sum run in memory after the customer's entries are
-        // loaded. Entries without ExpiresAt, which includes every redeem and return entry, count
-        // forever.
-        return db.LoyaltyPointEntries.AsNoTracking()
+        // The expiry and the decimal sum run in memory after the customer's entries are loaded.
+        return UnexpiredBalance(db.LoyaltyPointEntries.AsNoTracking()
             .Where(x => x.CustomerId == customerId)
-            .AsEnumerable()
-            .Where(x => x.ExpiresAt == null || x.ExpiresAt > now)
-            .Sum(x => x.Points);
+            .AsEnumerable(), now);
+    }
+
+    /// <summary>
+    /// Spent points (redeem and return entries) use up the oldest earned points that had not
+    /// lapsed yet, so an earn entry that expires later takes only its unspent part with it.
+    /// </summary>
+    private static decimal UnexpiredBalance(IEnumerable<LoyaltyPointEntry> entries, DateTime now)
+    {
+        var lots = new List<(decimal Left, DateTime? ExpiresAt)>();
+        decimal owed = 0;
+        foreach (var e in entries.OrderBy(x => x.CreatedAt).ThenBy(x => x.LoyaltyPointEntryId))
+        {
+            if (e.Points >= 0) { lots.Add((e.Points, e.ExpiresAt)); continue; }
+            var need = -e.Points;
+            for (var i = 0; i < lots.Count && need > 0; i++)
+            {
+                if (lots[i].ExpiresAt != null && lots[i].ExpiresAt <= e.CreatedAt) continue;
+                var take = Math.Min(need, lots[i].Left);
+                lots[i] = (lots[i].Left - take, lots[i].ExpiresAt);
+                need -= take;
+            }
+            owed += need;
+        }
+        return lots.Where(x => x.ExpiresAt == null || x.ExpiresAt > now).Sum(x => x.Left) - owed;
     }
 
     public sealed record CustomerBalanceRow(int CustomerId, string CustomerName, string? Mobile, decimal Points);
 
     public List<CustomerBalanceRow> GetCustomerBalanceReport()
-        => GetCustomerBalancePage(null, 1, int.MaxValue).Rows.ToList();
+        => BuildCustomerBalances();
 
     public CustomerBalancePageResult GetCustomerBalancePage(string? search, int page, int pageSize)
     {
@@ -116,10 +136,9 @@ public sealed class LoyaltyService
         // Customers whose unexpired points net to zero are left out. Entries with no matching
         // customer still get a row, labelled "#id".
         var balances = db.LoyaltyPointEntries.AsNoTracking()
-            .Where(x => x.ExpiresAt == null || x.ExpiresAt > now)
             .AsEnumerable()
             .GroupBy(x => x.CustomerId)
-            .Select(g => new { CustomerId = g.Key, Points = g.Sum(x => x.Points) })
+            .Select(g => new { CustomerId = g.Key, Points = UnexpiredBalance(g, now) })
             .Where(x => x.Points != 0)
             .ToList();
 
@@ -186,10 +205,9 @@ public sealed class LoyaltyService
         }
 
         var customerId = sale.CustomerId!.Value;
-        var balance = db.LoyaltyPointEntries
-            .Where(x => x.CustomerId == customerId && (x.ExpiresAt == null || x.ExpiresAt > DateTime.Now))
-            .AsEnumerable()
-            .Sum(x => x.Points);
+        var balance = UnexpiredBalance(db.LoyaltyPointEntries
+            .Where(x => x.CustomerId == customerId)
+            .AsEnumerable(), DateTime.Now);
 
         // The base is the subtotal after promo and manual discounts, floored at zero. It is the
         // ceiling for the point discount and the starting amount for earning.

@@ -128,9 +128,11 @@ public static class PromotionCalculator
             if (promo.Slabs.Count == 0)
                 continue;
 
+            // The basis picks the slab; a percent or fixed benefit is taken off the bill value.
+            var billValue = nonFree.Sum(x => x.Qty * x.SaleRate - x.Discount);
             var basis = string.Equals(promo.SlabBasis, "QTY", StringComparison.OrdinalIgnoreCase)
                 ? nonFree.Sum(x => x.Qty)
-                : nonFree.Sum(x => x.Qty * x.SaleRate - x.Discount);
+                : billValue;
 
             var slab = promo.Slabs
                 .OrderBy(s => s.SeqNo)
@@ -147,7 +149,7 @@ public static class PromotionCalculator
                 case "%":
                     if (slab.DiscountPct is > 0)
                     {
-                        result.BillDiscount = Round(basis * slab.DiscountPct!.Value / 100m);
+                        result.BillDiscount = Round(billValue * slab.DiscountPct!.Value / 100m);
                         result.Label = promo.Name;
                         return result;
                     }
@@ -157,8 +159,8 @@ public static class PromotionCalculator
                 case "AMOUNT":
                     if (slab.DiscountAmount is > 0)
                     {
-                        // A fixed bill discount never exceeds the basis it is applied to.
-                        result.BillDiscount = Round(Math.Min(slab.DiscountAmount!.Value, basis));
+                        // A fixed bill discount never exceeds the bill value it is applied to.
+                        result.BillDiscount = Round(Math.Min(slab.DiscountAmount!.Value, billValue));
                         result.Label = promo.Name;
                         return result;
                     }

@@ -37,9 +37,11 @@ public sealed class PromotionService
     public string NextCode()
     {
         using var db = _factory.CreateDbContext();
-        // Code is row count plus one, so with 41 promotions the next is "PR0042"; after deletions
-        // it can repeat an existing code, which the duplicate check in Save rejects.
-        var n = db.Promotions.Count() + 1;
+        // Code is the highest PR number plus one, so with PR0041 the next is "PR0042", also after
+        // deletions or a code typed by hand.
+        var n = db.Promotions.Select(x => x.Code).AsEnumerable()
+            .Select(c => c.StartsWith("PR") && int.TryParse(c.Substring(2), out var v) ? v : 0)
+            .DefaultIfEmpty(0).Max() + 1;
         return $"PR{n:D4}";
     }
 

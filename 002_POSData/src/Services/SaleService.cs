@@ -82,10 +82,12 @@ public sealed class SaleService
             {
                 foreach (var line in request.Lines)
                 {
-                    // Each line is checked on its own, so two lines for the same item or batch can
-                    // together exceed the stock.
+                    // A line is checked together with the other lines that take the same stock: all
+                    // lines of the item against its total, or the lines of one batch against it.
                     var available = GetAvailableQty(db, line.ItemId, line.ItemBatchId);
-                    if (available < line.Qty)
+                    var wanted = request.Lines.Where(x => x.ItemId == line.ItemId
+                        && (line.ItemBatchId == null || x.ItemBatchId == line.ItemBatchId)).Sum(x => x.Qty);
+                    if (available < wanted)
                     {
                         var item = db.Items.Find(line.ItemId);
                         return ServiceResult.Fail($"Insufficient stock for {item?.ItemName ?? "item"}.");
@@ -362,13 +364,18 @@ public sealed class SaleService
         };
 
         var config = db.Configurations.First();
+        var returnedBefore = db.SaleReturnDetails
+            .Where(x => db.SaleReturns.Any(r => r.SaleReturnId == x.SaleReturnId && r.SaleId == saleId))
+            .AsEnumerable().GroupBy(x => x.ItemId).ToDictionary(g => g.Key, g => g.Sum(x => x.Qty));
+        decimal Returned(int itemId) => returnedBefore.GetValueOrDefault(itemId) + ret.Details.Where(x => x.ItemId == itemId).Sum(x => x.Qty);
 
         foreach (var (itemId, qty) in lines)
         {
             var detail = sale.Details.FirstOrDefault(x => x.ItemId == itemId);
             // Each requested item is matched to the first detail with that ItemId, and its
-            // quantity must be positive and no more than that line's quantity.
-            if (detail is null || qty <= 0 || qty > detail.Qty)
+            // quantity must be positive and, with what was returned before, no more than that
+            // line's quantity.
+            if (detail is null || qty <= 0 || qty + Returned(itemId) > detail.Qty)
                 return ServiceResult.Fail("Invalid return quantity.");
 
             ret.Details.Add(new SaleReturnDetail
@@ -382,32 +389,45 @@ public sealed class SaleService
 
             if (config.StockMode.TracksStock())
             {
-                db.StockTransactions.Add(new StockTransaction
-                {
-                    Date = DateTime.Now,
-                    ItemId = itemId,
-                    ItemBatchId = detail.ItemBatchId,
-                    TransactionType = TransactionType.SalesReturn,
-                    ReferenceId = saleId,
-                    QtyIn = qty,
-                    Rate = detail.CostRate
-                });
+                // Stock goes back into the batches the sale took it from, as far as earlier returns
+                // left room in each, the rest into the line's batch; a line with no batch is
+                // recorded only in the stock ledger.
+                var back = new List<(int? BatchId, decimal Qty)>();
+                var left = qty;
+                if (detail.ItemBatchId is not null)
+                    foreach (var g in db.StockTransactions.Where(t => t.ReferenceId == saleId && t.ItemId == itemId && t.ItemBatchId != null
+                                 && (t.TransactionType == TransactionType.Sales || t.TransactionType == TransactionType.SalesReturn))
+                                 .AsEnumerable().GroupBy(t => t.ItemBatchId))
+                    {
+                        var put = Math.Min(left, g.Sum(t => t.QtyOut - t.QtyIn));
+                        if (put <= 0) continue;
+                        back.Add((g.Key, put));
+                        left -= put;
+                    }
+                if (left > 0) back.Add((detail.ItemBatchId, left));
 
-                // Stock goes back into the batch the sale took it from, and a line with no batch
-                // is recorded only in the stock ledger.
-                if (detail.ItemBatchId is int batchId)
+                foreach (var (batchId, put) in back)
                 {
-                    var batch = db.ItemBatches.First(x => x.ItemBatchId == batchId);
-                    batch.Qty += qty;
+                    db.StockTransactions.Add(new StockTransaction
+                    {
+                        Date = DateTime.Now,
+                        ItemId = itemId,
+                        ItemBatchId = batchId,
+                        TransactionType = TransactionType.SalesReturn,
+                        ReferenceId = saleId,
+                        QtyIn = put,
+                        Rate = detail.CostRate
+                    });
+                    if (batchId is int id)
+                        db.ItemBatches.First(x => x.ItemBatchId == id).Qty += put;
                 }
             }
         }
 
         ret.TotalAmount = ret.Details.Sum(x => x.Amount);
 
-        // The sale becomes Return only when this single return covers every line in full, and
-        // earlier returns are not counted.
-        var fullyReturned = sale.Details.All(d => ret.Details.Where(x => x.ItemId == d.ItemId).Sum(x => x.Qty) >= d.Qty);
+        // The sale becomes Return once this return and the earlier ones cover every line in full.
+        var fullyReturned = sale.Details.All(d => Returned(d.ItemId) >= d.Qty);
         sale.Status = fullyReturned ? SaleStatus.Return : SaleStatus.Final;
 
         db.SaleReturns.Add(ret);
@@ -514,12 +534,28 @@ public sealed class SaleService
         int saleId)
     {
         // The batch quantity is reduced only when the batch exists, but a Sales ledger entry is
-        // always written.
+        // always written. What the batch lacks comes out of the item's other in-stock batches,
+        // earliest expiry first, each with its own ledger entry.
         if (batchId is int id)
         {
             var batch = db.ItemBatches.FirstOrDefault(x => x.ItemBatchId == id);
             if (batch is not null)
+            {
+                foreach (var other in db.ItemBatches.Where(x => x.ItemId == itemId && x.ItemBatchId != id && x.Qty > 0)
+                             .OrderBy(x => x.ExpiryDate ?? DateTime.MaxValue).ToList())
+                {
+                    var take = Math.Min(other.Qty, qty - Math.Max(0, batch.Qty));
+                    if (take <= 0) break;
+                    other.Qty -= take;
+                    qty -= take;
+                    db.StockTransactions.Add(new StockTransaction
+                    {
+                        Date = DateTime.Now, ItemId = itemId, ItemBatchId = other.ItemBatchId,
+                        TransactionType = TransactionType.Sales, ReferenceId = saleId, QtyOut = take, Rate = rate
+                    });
+                }
                 batch.Qty -= qty;
+            }
         }
 
         db.StockTransactions.Add(new StockTransaction

@@ -274,7 +274,7 @@ public sealed class SetupService
         if (owner == null)
             return ServiceResult.Fail("Owner user not found.");
         owner.PasswordHash = PasswordHasher.Hash(pw);
-        owner.LoginPassword = pw;
+        owner.LoginPassword = PasswordHasher.Hash(pw);
         owner.IsActive = true;
         db.Configurations.First().LicensePasswordResetPending = false;
         db.SaveChanges();
@@ -823,7 +823,7 @@ public sealed class SetupService
         if (entered.Length == 0)
             return null;
 
-        if (string.Equals(entered, user.LoginPassword.Trim(), StringComparison.Ordinal))
+        if (PasswordHasher.Verify(entered, user.LoginPassword.Trim()))
             return user;
 
         return PasswordHasher.Verify(password ?? "", user.PasswordHash) ? user : null;
