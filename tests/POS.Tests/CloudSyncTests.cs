@@ -65,7 +65,7 @@ public class CloudSyncTests
         Assert.InRange(cfg.CloudLastUploadAt!.Value, before, DateTime.UtcNow);
         // sales|details|items|110.00 (60+50)|purchases|details|stock rows|13.00 (10 in + 3 out)|180.00 sold|customers|suppliers
         Assert.StartsWith("1|1|1|110.00|1|1|2|13.00|180.00|2|1|", cfg.CloudLastUploadFingerprint);
-        Assert.EndsWith("|1|0|0|0|1|2|INV|My Shop", cfg.CloudLastUploadFingerprint);
+        Assert.Contains("|1|0|0|0|1|2|INV|My Shop|", cfg.CloudLastUploadFingerprint);
     }
 
     [Fact]
@@ -92,6 +92,12 @@ public class CloudSyncTests
         Assert.True(shop.Get<CatalogService>().SaveItem(rice).Success);
         Assert.Equal(Uploaded, sync.Upload("owner-pw", owner, first).Message);
         Assert.StartsWith("1|1|1|115.00|", setup.GetConfiguration().CloudLastUploadFingerprint);
+
+        // A renamed customer changes no count or total, and is still a change to upload.
+        var salma = shop.Get<CatalogService>().Customers().Single(c => c.CustomerName == "Salma");
+        salma.CustomerName = "Salma Begum";
+        Assert.True(shop.Get<CatalogService>().SaveCustomer(salma).Success);
+        Assert.Equal(Uploaded, sync.Upload("owner-pw", owner, first).Message);
     }
 
     [Fact]
@@ -100,6 +106,15 @@ public class CloudSyncTests
         using var stub = new StubServer();
         using var shop = new TestShop();
         var owner = Shop(shop);
+        // Oil bought in batch B1 (5), one sent back to the supplier.
+        var catalog = shop.Get<CatalogService>();
+        var oil = catalog.SaveItem(new Item { ItemCode = "I2", ItemName = "Oil", BuyPrice = 20, SalePrice = 25 }).Id!.Value;
+        var grn = shop.Get<PurchaseService>().SavePurchase(new PurchaseRequest
+        {
+            SupplierId = catalog.Suppliers().Single().SupplierId, InvoiceNo = "GRN-2",
+            Lines = { new PurchaseLine { ItemId = oil, BatchNo = "B1", Qty = 5, BuyPrice = 20 } },
+        }).Id!.Value;
+        Assert.True(shop.Get<PurchaseService>().ReturnPurchase(grn, null, new[] { (oil, 1m) }).Success);
         Assert.Equal(Uploaded, shop.Get<SyncService>().Upload("owner-pw", owner, shop.Get<SetupService>().GetConfiguration()).Message);
 
         using var fresh = new TestShop();
@@ -108,14 +123,18 @@ public class CloudSyncTests
         var restored = fresh.Get<SyncService>().Restore("owner-pw", setup.GetConfiguration());
         Assert.Equal((true, "Restored from cloud (My Shop). Restart POS if lists look empty."), (restored.Success, restored.Message));
 
-        var rice = fresh.Get<CatalogService>().GetItems().Single();
+        var rice = fresh.Get<CatalogService>().GetItems().Single(i => i.ItemCode == "I1");
         Assert.Equal(("I1", "Rice", 50m, 60m), (rice.ItemCode, rice.ItemName, rice.BuyPrice, rice.SalePrice));
+        using (var db = fresh.Db())
+            Assert.Equal(("B1", 4m), (db.ItemBatches.Single().BatchNo, db.ItemBatches.Single().Qty));
+        Assert.Equal((20m, 1m), (fresh.Get<PurchaseService>().GetPurchaseReturns().Single().TotalAmount,
+            fresh.Get<PurchaseService>().GetPurchaseReturn(1)!.Details.Single().Qty));
         Assert.Equal(7m, fresh.Get<StockService>().Available(rice.ItemId));
         Assert.Equal(new[] { "Rahim", "Salma" }, fresh.Get<CatalogService>().Customers().Select(c => c.CustomerName).OrderBy(n => n));
         Assert.Equal("Grain Co", fresh.Get<CatalogService>().Suppliers().Single().SupplierName);
         var sale = fresh.Get<SaleService>().GetSales().Single();
         Assert.Equal((180m, 180m, SaleStatus.Final), (sale.GrandTotal, sale.Paid, sale.Status));
-        var purchase = fresh.Get<PurchaseService>().GetPurchases().Single();
+        var purchase = fresh.Get<PurchaseService>().GetPurchases().Single(p => p.InvoiceNo == "GRN-1");
         Assert.Equal(("GRN-1", 500m), (purchase.InvoiceNo, purchase.TotalAmount));
         var order = fresh.Get<TailorService>().Orders().Single();
         Assert.Equal(("TOR-0001", 500m, 100m, "Rahim"), (order.OrderNo, order.Total, order.Advance, order.CustomerName));

@@ -53,6 +53,9 @@ public static class SyncServerClient
         public List<RestoreStockTransaction> StockTransactions { get; set; }
         public List<RestoreSaleReturn> SaleReturns { get; set; }
         public List<RestoreSaleReturnDetail> SaleReturnDetails { get; set; }
+        public List<RestorePurchaseReturn> PurchaseReturns { get; set; }
+        public List<RestorePurchaseReturnDetail> PurchaseReturnDetails { get; set; }
+        public List<RestoreItemBatch> ItemBatches { get; set; }
         public List<RestoreReceipt> Receipts { get; set; }
         public List<RestorePayment> Payments { get; set; }
         public List<RestoreTailorCategory> TailorCategories { get; set; }
@@ -85,6 +88,39 @@ public static class SyncServerClient
         public decimal Qty { get; set; }
         public decimal Rate { get; set; }
         public decimal Amount { get; set; }
+    }
+
+    public sealed class RestorePurchaseReturn
+    {
+        public int LocalPurchaseReturnId { get; set; }
+        public string ReturnNo { get; set; } = "";
+        public DateTime ReturnDate { get; set; }
+        public int? LocalPurchaseId { get; set; }
+        public int? LocalSupplierId { get; set; }
+        public int? LocalUserId { get; set; }
+        public decimal TotalAmount { get; set; }
+    }
+
+    public sealed class RestorePurchaseReturnDetail
+    {
+        public int LocalPurchaseReturnDetailId { get; set; }
+        public int LocalPurchaseReturnId { get; set; }
+        public int LocalItemId { get; set; }
+        public int? LocalItemBatchId { get; set; }
+        public decimal Qty { get; set; }
+        public decimal Rate { get; set; }
+        public decimal Amount { get; set; }
+    }
+
+    public sealed class RestoreItemBatch
+    {
+        public int LocalItemBatchId { get; set; }
+        public int LocalItemId { get; set; }
+        public string BatchNo { get; set; } = "";
+        public DateTime? ExpiryDate { get; set; }
+        public decimal PurchasePrice { get; set; }
+        public decimal SalePrice { get; set; }
+        public decimal Qty { get; set; }
     }
 
     public sealed class RestoreReceipt

@@ -331,6 +331,45 @@ public sealed class SyncService
                 updatedAt = now,
             })
             .ToList();
+        var purchaseReturns = db.PurchaseReturns.AsNoTracking()
+            .Select(r => new
+            {
+                localPurchaseReturnId = r.PurchaseReturnId,
+                returnNo = r.ReturnNo,
+                returnDate = r.ReturnDate,
+                localPurchaseId = r.PurchaseId,
+                localSupplierId = r.SupplierId,
+                localUserId = r.UserId,
+                totalAmount = r.TotalAmount,
+                updatedAt = now,
+            })
+            .ToList();
+        var purchaseReturnDetails = db.PurchaseReturnDetails.AsNoTracking()
+            .Select(d => new
+            {
+                localPurchaseReturnDetailId = d.PurchaseReturnDetailId,
+                localPurchaseReturnId = d.PurchaseReturnId,
+                localItemId = d.ItemId,
+                localItemBatchId = d.ItemBatchId,
+                qty = d.Qty,
+                rate = d.Rate,
+                amount = d.Amount,
+                updatedAt = now,
+            })
+            .ToList();
+        var itemBatches = db.ItemBatches.AsNoTracking()
+            .Select(b => new
+            {
+                localItemBatchId = b.ItemBatchId,
+                localItemId = b.ItemId,
+                batchNo = b.BatchNo,
+                expiryDate = b.ExpiryDate,
+                purchasePrice = b.PurchasePrice,
+                salePrice = b.SalePrice,
+                qty = b.Qty,
+                updatedAt = now,
+            })
+            .ToList();
         var receipts = db.Receipts.AsNoTracking()
             .Select(r => new
             {
@@ -436,6 +475,9 @@ public sealed class SyncService
             deviceId = DeviceIdentity.Mac(),
             saleReturns,
             saleReturnDetails,
+            purchaseReturns,
+            purchaseReturnDetails,
+            itemBatches,
             receipts,
             payments,
             tailorCategories,
@@ -794,6 +836,48 @@ public sealed class SyncService
             });
         }
 
+        foreach (var b in payload.ItemBatches ?? new List<SyncServerClient.RestoreItemBatch>())
+        {
+            db.ItemBatches.Add(new ItemBatch
+            {
+                ItemBatchId = b.LocalItemBatchId,
+                ItemId = b.LocalItemId,
+                BatchNo = b.BatchNo,
+                ExpiryDate = b.ExpiryDate,
+                PurchasePrice = b.PurchasePrice,
+                SalePrice = b.SalePrice,
+                Qty = b.Qty,
+            });
+        }
+
+        foreach (var r in payload.PurchaseReturns ?? new List<SyncServerClient.RestorePurchaseReturn>())
+        {
+            db.PurchaseReturns.Add(new PurchaseReturn
+            {
+                PurchaseReturnId = r.LocalPurchaseReturnId,
+                ReturnNo = r.ReturnNo,
+                ReturnDate = r.ReturnDate,
+                PurchaseId = r.LocalPurchaseId,
+                SupplierId = r.LocalSupplierId,
+                UserId = r.LocalUserId,
+                TotalAmount = r.TotalAmount,
+            });
+        }
+
+        foreach (var d in payload.PurchaseReturnDetails ?? new List<SyncServerClient.RestorePurchaseReturnDetail>())
+        {
+            db.PurchaseReturnDetails.Add(new PurchaseReturnDetail
+            {
+                PurchaseReturnDetailId = d.LocalPurchaseReturnDetailId,
+                PurchaseReturnId = d.LocalPurchaseReturnId,
+                ItemId = d.LocalItemId,
+                ItemBatchId = d.LocalItemBatchId,
+                Qty = d.Qty,
+                Rate = d.Rate,
+                Amount = d.Amount,
+            });
+        }
+
         foreach (var c in payload.TailorCategories ?? new List<SyncServerClient.RestoreTailorCategory>())
         {
             db.TailorCategories.Add(new TailorCategory
@@ -980,6 +1064,21 @@ public sealed class SyncService
         var stockVal = db.StockTransactions.AsNoTracking().Sum(t => (double)(t.QtyIn + t.QtyOut));
         var users = string.Join(',', db.Users.AsNoTracking().OrderBy(u => u.UserId)
             .Select(u => u.UserId + ":" + (u.IsActive ? "1" : "0") + (u.AllowMobileApp ? "1" : "0") + ":" + u.PasswordHash));
+        // Every uploaded row goes into this hash, so an edit that keeps the counts and totals
+        // above (a renamed customer, a corrected amount) still counts as a change.
+        var rows = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new object[]
+        {
+            db.Companies.AsNoTracking().ToList(), db.Categories.AsNoTracking().ToList(), db.Brands.AsNoTracking().ToList(),
+            db.Units.AsNoTracking().ToList(), db.Counters.AsNoTracking().ToList(), db.Customers.AsNoTracking().ToList(),
+            db.Suppliers.AsNoTracking().ToList(), db.Items.AsNoTracking().ToList(), db.ItemBatches.AsNoTracking().ToList(),
+            db.Purchases.AsNoTracking().ToList(), db.PurchaseDetails.AsNoTracking().ToList(), db.PurchaseReturns.AsNoTracking().ToList(),
+            db.PurchaseReturnDetails.AsNoTracking().ToList(), db.StockTransactions.AsNoTracking().ToList(), db.Sales.AsNoTracking().ToList(),
+            db.SaleDetails.AsNoTracking().ToList(), db.SaleReturns.AsNoTracking().ToList(), db.SaleReturnDetails.AsNoTracking().ToList(),
+            db.Receipts.AsNoTracking().ToList(), db.Payments.AsNoTracking().ToList(), db.TailorCategories.AsNoTracking().ToList(),
+            db.TailorFields.AsNoTracking().ToList(), db.TailorOptions.AsNoTracking().ToList(), db.TailorOrders.AsNoTracking().ToList(),
+            db.TailorOrderValues.AsNoTracking().ToList(), db.TailorOrderOptionFlags.AsNoTracking().ToList(),
+            db.Users.AsNoTracking().Select(u => new { u.UserId, u.UserName, u.FullName, u.Mobile, u.RoleId, u.IsOwner }).ToList(),
+        })));
         return string.Join('|',
             Count(db.Sales),
             Count(db.SaleDetails),
@@ -1004,7 +1103,8 @@ public sealed class SyncService
             Count(db.TailorOrders),
             co.NextInvoiceNo,
             co.InvoicePrefix ?? "",
-            co.ShopName ?? "");
+            co.ShopName ?? "",
+            rows);
     }
 
     internal static string Count<T>(IQueryable<T> q) => q.Count().ToString();
