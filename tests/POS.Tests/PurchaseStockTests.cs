@@ -1,3 +1,4 @@
+using System.Globalization;
 using POS.Core.Entities;
 using POS.Core.Enums;
 using POS.Core.Models;
@@ -53,6 +54,36 @@ public class PurchaseStockTests
     }
 
     [Fact]
+    public void Purchase_ReturnsStopAtWhatIsLeft_AndStockRowsStayWithTheirOwnDocument()
+    {
+        using var s = new SalesShop();
+        // Rice 8 bought: lines of one return add up, 3 then 5 pass, then nothing is left.
+        Assert.Equal("Invalid return quantity.", s.Purchases.ReturnPurchase(s.GrnId, null, new[] { (s.Rice.ItemId, 5m), (s.Rice.ItemId, 4m) }).Message);
+        Ok(s.Purchases.ReturnPurchase(s.GrnId, null, new[] { (s.Rice.ItemId, 3m) }));
+        Ok(s.Purchases.ReturnPurchase(s.GrnId, null, new[] { (s.Rice.ItemId, 5m) }));
+        Assert.Equal("Invalid return quantity.", s.Purchases.ReturnPurchase(s.GrnId, null, new[] { (s.Rice.ItemId, 1m) }).Message);
+
+        // A GRN whose last line fails after batch lines keeps none of its rows.
+        Assert.Throws<InvalidOperationException>(() => s.Purchases.SavePurchase(new PurchaseRequest
+        {
+            SupplierId = s.Supplier.SupplierId, Lines = { Grn(s.Rice, "R1", null, 5, 30), Grn(s.Rice, "R2", null, 5, 30), new PurchaseLine { ItemId = 999, Qty = 1 } },
+        }));
+        Assert.Equal(0m, s.Stock.Available(s.Rice.ItemId));
+
+        // Rows with no reference saved elsewhere are not claimed by the next GRN or vendor return.
+        using (var db = s.Shop.Db())
+        {
+            db.StockTransactions.AddRange(new StockTransaction { ItemId = s.Rice.ItemId, TransactionType = TransactionType.Purchase, QtyIn = 1 },
+                new StockTransaction { ItemId = s.Rice.ItemId, TransactionType = TransactionType.PurchaseReturn, QtyOut = 1 });
+            db.SaveChanges();
+        }
+        Ok(s.Purchases.SavePurchase(new PurchaseRequest { SupplierId = s.Supplier.SupplierId, Lines = { Grn(s.Rice, null, null, 2, 30) } }));
+        Ok(s.Purchases.SaveVendorReturn(new PurchaseRequest { SupplierId = s.Supplier.SupplierId, Lines = { Grn(s.Rice, null, null, 1, 30) } }));
+        using (var db = s.Shop.Db())
+            Assert.Equal(2, db.StockTransactions.Count(t => t.ReferenceId == null));
+    }
+
+    [Fact]
     public void GrnCsv_TemplateExportAndImport()
     {
         using var s = new SalesShop();
@@ -82,6 +113,18 @@ public class PurchaseStockTests
         var grn = Ok(s.Purchases.SavePurchase(new PurchaseRequest { SupplierId = s.Supplier.SupplierId, Lines = result.Lines }));
         Assert.Equal(51m + 96m + 8m, s.Purchases.GetPurchase(grn.Id!.Value)!.TotalAmount);
         Assert.Equal((6m, 2m, 11m), (s.Batch("M9").Qty, s.Stock.Available(salt.ItemId), s.Stock.Available(s.Rice.ItemId)));
+
+        // In a comma-decimal culture "1,5" is one and a half, and the app's own files still read back.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var de = s.Purchases.ImportGrnLinesFromCsv("ItemCode,Qty,BuyPrice\nA1,\"1,5\",\"8,25\"\nB1,2.5,32.5\n");
+            Assert.Equal(new[] { (1.5m, 8.25m), (2.5m, 32.5m) }, de.Lines.Select(l => (l.Qty, l.BuyPrice)));
+            s.Catalog.ImportItemsFromCsv(s.Catalog.ExportItemsCsv());
+            Assert.Equal(8.5m, s.Catalog.GetItem(s.Milk.ItemId)!.BuyPrice);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
@@ -108,6 +151,13 @@ public class PurchaseStockTests
         Assert.Equal(1, s.Stock.GetStockPage(null, 1, 10, lowOnly: true).Total);
         Assert.Equal(2, s.Stock.GetStockPage(null, 1, 10, inStockOnly: true).Total);
         Assert.Equal(2, s.Stock.GetAllStockRows(null).Count);
+        using (var db = s.Shop.Db())
+        {
+            db.Items.AddRange(Enumerable.Range(0, 600).Select(i => new Item { ItemCode = $"Z{i}", ItemName = $"Z{i:000}" }));
+            db.SaveChanges();
+        }
+        var rows = s.Stock.GetAllStockRows(null, maxRows: 550);
+        Assert.Equal((550, 550), (rows.Count, rows.Select(r => r.ItemId).Distinct().Count()));
 
         Assert.Equal(8, s.Stock.Ledger().Count);
         Assert.Equal(3, s.Stock.Ledger(s.Rice.ItemId).Count);
@@ -140,5 +190,8 @@ public class PurchaseStockTests
         Assert.Equal((2m, 0m), (row.QtyIn, row.QtyOut));
         using var db = s.Shop.Db();
         Assert.Equal($"{s.Rice.ItemId} → 10 (was 8)", db.AuditLogs.Single(a => a.Action == "Opening stock").Details);
+        // The same item twice in one file: the last row sets it.
+        Assert.Equal(2, s.Stock.ImportOpeningStockFromCsv("ItemCode,OpeningQty\nB1,12\nB1,11\n", null).OpeningStockSet);
+        Assert.Equal(11m, s.Stock.Available(s.Rice.ItemId));
     }
 }

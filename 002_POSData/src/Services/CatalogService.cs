@@ -1091,11 +1091,12 @@ public sealed class CatalogService
     }
 
     /// <summary>
-    /// The invariant culture is tried first, then the current culture. A blank cell fails both and
+    /// The invariant culture is tried first, without thousands separators, then the current
+    /// culture, so a comma decimal such as "1,5" is not read as 15. A blank cell fails both and
     /// leaves the existing value unchanged.
     /// </summary>
     private static bool TryMoney(string text, out decimal value) =>
-        decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value) ||
+        decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) ||
         decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value);
 
     /// <summary>

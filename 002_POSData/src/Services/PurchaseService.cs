@@ -79,6 +79,7 @@ namespace POS.Data.Services
             if (!EnumText.TracksStock(config.StockMode))
                 return ServiceResult.Fail("Purchase is available only when stock is tracked.");
 
+            using var tx = db.Database.BeginTransaction();
             var purchase = new Purchase
             {
                 InvoiceNo = string.IsNullOrWhiteSpace(request.InvoiceNo) ? $"GRN-{DateTime.Now:yyyyMMddHHmmss}" : request.InvoiceNo.Trim(),
@@ -108,8 +109,8 @@ namespace POS.Data.Services
                     };
                     db.ItemBatches.Add(batch);
                     // The batch is saved at once so that its generated ItemBatchId can be copied
-                    // onto the detail and stock transaction below. If a later step throws, these
-                    // batch rows stay saved without their purchase.
+                    // onto the detail and stock transaction below. If a later step throws, the
+                    // transaction is rolled back, so no rows stay saved without their purchase.
                     db.SaveChanges();
                     batchId = batch.ItemBatchId;
                 }
@@ -144,12 +145,12 @@ namespace POS.Data.Services
             // The purchase is saved first so that PurchaseId exists before the stock transactions
             // are linked to it in the second save.
             db.SaveChanges();
-            // Every tracked Purchase stock transaction whose ReferenceId is still null is stamped
-            // with this purchase's id, not only the rows added above. Any such rows left over from
-            // elsewhere are claimed here too.
-            foreach (var st in db.StockTransactions.Where(x => x.ReferenceId == null && x.TransactionType == TransactionType.Purchase).ToList())
+            // Only the Purchase stock transactions added above are stamped with this purchase's id.
+            // Rows with a null ReferenceId saved elsewhere are left alone.
+            foreach (var st in db.StockTransactions.Local.Where(x => x.ReferenceId == null && x.TransactionType == TransactionType.Purchase).ToList())
                 st.ReferenceId = purchase.PurchaseId;
             db.SaveChanges();
+            tx.Commit();
             return ServiceResult.Ok("Purchase / GRN saved.", purchase.PurchaseId, purchase.InvoiceNo);
         }
 
@@ -172,8 +173,11 @@ namespace POS.Data.Services
                 // when the purchase has several lines for that item.
                 var d = purchase.Details.FirstOrDefault(x => x.ItemId == itemId);
                 // The check runs per line before anything is saved, so one bad line rejects the
-                // whole return.
-                if (d is null || qty <= 0) return ServiceResult.Fail("Invalid return quantity.");
+                // whole return. A line may take back at most what is left of the item on the
+                // purchase after earlier returns against it and earlier lines of this return.
+                var left = purchase.Details.Where(x => x.ItemId == itemId).Sum(x => x.Qty) - pr.Details.Where(x => x.ItemId == itemId).Sum(x => x.Qty)
+                    - db.PurchaseReturns.Where(x => x.PurchaseId == purchaseId).SelectMany(x => x.Details).Where(x => x.ItemId == itemId).Select(x => x.Qty).ToList().Sum();
+                if (d is null || qty <= 0 || qty > left) return ServiceResult.Fail("Invalid return quantity.");
                 pr.Details.Add(new PurchaseReturnDetail
                 {
                     ItemId = itemId,
@@ -262,10 +266,10 @@ namespace POS.Data.Services
             pr.TotalAmount = pr.Details.Sum(x => x.Amount);
             db.PurchaseReturns.Add(pr);
             db.SaveChanges();
-            // As in SavePurchase, any PurchaseReturn stock transaction with a null ReferenceId is
-            // claimed by this return. ReturnPurchase sets ReferenceId to the purchase id up front,
-            // so its rows are never matched here.
-            foreach (var st in db.StockTransactions.Where(x => x.ReferenceId == null && x.TransactionType == TransactionType.PurchaseReturn).ToList())
+            // As in SavePurchase, only the PurchaseReturn stock transactions added above are
+            // stamped with this return's id. ReturnPurchase sets ReferenceId to the purchase id up
+            // front, so its rows are never matched here.
+            foreach (var st in db.StockTransactions.Local.Where(x => x.ReferenceId == null && x.TransactionType == TransactionType.PurchaseReturn).ToList())
                 st.ReferenceId = pr.PurchaseReturnId;
             db.SaveChanges();
             return ServiceResult.Ok("Vendor return saved. Supplier due updated.", pr.PurchaseReturnId, pr.ReturnNo);
@@ -392,9 +396,9 @@ namespace POS.Data.Services
                     result.Skipped++;
                     continue;
                 }
-                // Invariant culture is tried first, then the user's culture, so both "1.5" and
-                // locale forms are accepted.
-                if (!decimal.TryParse(qtyText, NumberStyles.Any, CultureInfo.InvariantCulture, out var qty) &&
+                // Invariant culture is tried first, without thousands separators, then the user's
+                // culture, so both "1.5" and locale forms such as "1,5" are accepted.
+                if (!decimal.TryParse(qtyText, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var qty) &&
                     !decimal.TryParse(qtyText, NumberStyles.Any, CultureInfo.CurrentCulture, out qty))
                 {
                     result.Skipped++;
@@ -426,7 +430,7 @@ namespace POS.Data.Services
                 var buyText = CsvFile.Cell(row, "BuyPrice", "Buy", "Cost", "Rate");
                 var buy = item.BuyPrice;
                 if (!string.IsNullOrWhiteSpace(buyText) &&
-                    !decimal.TryParse(buyText, NumberStyles.Any, CultureInfo.InvariantCulture, out buy) &&
+                    !decimal.TryParse(buyText, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out buy) &&
                     !decimal.TryParse(buyText, NumberStyles.Any, CultureInfo.CurrentCulture, out buy))
                 {
                     result.Errors.Add($"Row {line}: invalid BuyPrice — using catalog buy price.");

@@ -129,12 +129,12 @@ public sealed class StockService
         var page = 1;
         while (all.Count < maxRows)
         {
-            // The last page may ask for fewer rows than 500. That smaller size also changes the
-            // page offset, so it only lines up cleanly when maxRows is a multiple of 500.
-            var pageSize = Math.Min(500, maxRows - all.Count);
+            // Every page asks for 500 rows so the page offset stays right; the last page is cut
+            // down to what is left of maxRows.
+            var pageSize = 500;
             var result = GetStockPage(search, page, pageSize, lowOnly: lowOnly, inStockOnly: inStockOnly, cap: 500);
             if (result.Rows.Count == 0) break;
-            all.AddRange(result.Rows);
+            all.AddRange(result.Rows.Take(maxRows - all.Count));
             // Stops once the rows seen reach the reported total. For example, a total of 1200 ends
             // after page 3.
             if (page * pageSize >= result.Total) break;
@@ -446,14 +446,16 @@ public sealed class StockService
         out string? error)
     {
         error = null;
-        // The balance is read from the database only, so transactions added earlier in this same
-        // context but not yet saved are not included. Two rows for the same item in one import
-        // both compare against the stored balance, and both deltas are added.
+        // The balance is the stored one plus transactions added earlier in this same context but
+        // not yet saved, so when one import lists the same item twice the last row sets it.
         var balance = db.StockTransactions.AsNoTracking()
             .Where(x => x.ItemId == itemId)
             .Select(x => new { x.QtyIn, x.QtyOut })
             .ToList()
-            .Sum(x => x.QtyIn - x.QtyOut);
+            .Sum(x => x.QtyIn - x.QtyOut)
+            + db.ChangeTracker.Entries<StockTransaction>()
+                .Where(x => x.State == EntityState.Added && x.Entity.ItemId == itemId)
+                .Sum(x => x.Entity.QtyIn - x.Entity.QtyOut);
 
         // The target is reached with a single adjustment for the difference. For example, a
         // balance of 8 and a target of 5 writes QtyOut 3.
