@@ -150,4 +150,22 @@ public class LanCounterTests
         var local = lan.Counter.Get<ReportService>().Dashboard();
         Assert.Equal((30m, 1, 12m, 200), (local.TodaySales, local.TodayInvoices, local.MonthProfit, local.LicenseDaysLeft));
     }
+
+    [Fact]
+    public async Task RawGet_OfABodyCutShortOfItsContentLength_IsAnError()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var serve = Task.Run(() =>
+        {
+            using var client = listener.AcceptTcpClient();
+            var stream = client.GetStream();
+            stream.ReadAtLeast(new byte[4096], 1);
+            stream.Write("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n{\"success\":true,\"items\":[]"u8);
+        });
+        var (ok, _, error) = LanRawHttp.Get("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, "/api/lan/sync/catalog", 5000);
+        await serve;
+        listener.Stop();
+        Assert.Equal((false, "Could not read response body."), (ok, error));
+    }
 }

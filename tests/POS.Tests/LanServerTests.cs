@@ -99,4 +99,33 @@ public class LanServerTests
         Assert.Empty(db.LanCounterDevices);
         Assert.Single(db.Counters);
     }
+
+    [Fact]
+    public void SalePost_WithoutACounterMac_IsRefused_AndNothingIsSaved()
+    {
+        using var lan = new LanTestShops();
+        var (ok, body, error) = LanRawHttp.PostJson("127.0.0.1", LanTestShops.Port, "/api/lan/sync/sale",
+            $"{{\"invoiceNo\":\"INV-X-1\",\"lines\":[{{\"itemId\":{lan.ItemId},\"itemBatchId\":1,\"qty\":2}}]}}");
+        Assert.True(ok, error);
+        Assert.Equal("Counter MAC not registered on server. Activate counter license first.", JsonDocument.Parse(body).RootElement.GetProperty("message").GetString());
+        Assert.Empty(LanTestShops.Invoices(lan.Server));
+        Assert.Equal(10m, LanTestShops.BatchQty(lan.Server));
+    }
+
+    [Fact]
+    public void ChunkedActivate_WithAnAccentedCounterName_IsAnsweredAndStoredWhole()
+    {
+        using var lan = new LanTestShops();
+        using var tcp = new System.Net.Sockets.TcpClient("127.0.0.1", LanTestShops.Port);
+        var stream = tcp.GetStream();
+        var json = System.Text.Encoding.UTF8.GetBytes($"{{\"mobile\":\"{LanTestShops.Mobile}\",\"mac\":\"AA-00-00-00-00-01\",\"counterName\":\"Caixa Açaí São\"}}");
+        stream.Write("POST /api/license/counter/activate HTTP/1.1\r\nTransfer-Encoding: chunked\r\n\r\n"u8);
+        foreach (var part in json.Chunk(41))
+            stream.Write([.. System.Text.Encoding.ASCII.GetBytes($"{part.Length:x}\r\n"), .. part, .. "\r\n"u8]);
+        stream.Write("0\r\n\r\n"u8);
+        var reply = new StreamReader(stream).ReadToEnd();
+        Assert.Equal("Counter allowed on LAN (1/3). Invoice code C2.", JsonDocument.Parse(reply[reply.IndexOf('{')..]).RootElement.GetProperty("message").GetString());
+        using var db = lan.Server.Db();
+        Assert.Equal("Caixa Açaí São", db.LanCounterDevices.Single().CounterName);
+    }
 }

@@ -61,6 +61,8 @@ public static class LanPortDiagnostics
             return $"Port {port}: OK — {r.Service}" + (string.IsNullOrWhiteSpace(r.PosBuild) ? "" : " (build " + r.PosBuild + ")");
         if (r.IsOldV1Only)
             return $"Port {port}: OLD MyShopPOS (v1). Task Manager → end ALL MyShopPOS → open latest Server POS only.";
+        if (r.Error != null)
+            return $"Port {port}: {r.Error}";
         return $"Port {port}: unknown response" + (string.IsNullOrWhiteSpace(r.Raw) ? "" : " — " + r.Raw);
     }
 }

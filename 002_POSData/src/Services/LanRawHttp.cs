@@ -174,8 +174,8 @@ public static class LanRawHttp
             }
         }
 
-        if (contentLength > 0 && bodyBytes.Length >= contentLength)
-            return Encoding.UTF8.GetString(bodyBytes.Slice(0, contentLength));
+        if (contentLength > 0)
+            return bodyBytes.Length >= contentLength ? Encoding.UTF8.GetString(bodyBytes.Slice(0, contentLength)) : null;
 
         if (bodyBytes.Length > 0)
             return Encoding.UTF8.GetString(bodyBytes);

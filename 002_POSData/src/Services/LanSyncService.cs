@@ -388,6 +388,8 @@ public sealed class LanSyncService
             .ToDictionary(c => c.CounterId, c => c.NextInvoiceNo);
         var nextInvoiceByCounterName = db.Counters.AsNoTracking()
             .Where(c => c.CounterName != null && c.CounterName != "")
+            .AsEnumerable()
+            .DistinctBy(c => c.CounterName.Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(c => c.CounterName.Trim(), c => (c.InvoiceCode, c.NextInvoiceNo), StringComparer.OrdinalIgnoreCase);
         db.Counters.ExecuteDelete();
         if (payload.Company != null)
@@ -648,7 +650,7 @@ public sealed class LanSyncService
             return Fail("This PC is not the shop server.");
 
         var mac = (payload.CounterMac ?? "").Trim().ToUpperInvariant();
-        if (mac.Length >= 8 && !db.LanCounterDevices.Any(x => x.Mac == mac))
+        if (mac.Length < 8 || !db.LanCounterDevices.Any(x => x.Mac == mac))
             return Fail("Counter MAC not registered on server. Activate counter license first.");
 
         var invoice = (payload.InvoiceNo ?? "").Trim();
@@ -681,7 +683,8 @@ public sealed class LanSyncService
             foreach (var line in payload.Lines)
             {
                 var avail = GetAvailableQty(db, line.ItemId, line.ItemBatchId);
-                if (avail < line.Qty)
+                var wanted = payload.Lines.Where(x => x.ItemId == line.ItemId && (line.ItemBatchId == null || x.ItemBatchId == line.ItemBatchId)).Sum(x => x.Qty);
+                if (avail < wanted)
                 {
                     var iname = db.Items.AsNoTracking().Where(x => x.ItemId == line.ItemId).Select(x => x.ItemName).FirstOrDefault();
                     return Fail($"Insufficient stock on server for {iname ?? "item"}. Sync catalog or reduce qty.");
@@ -791,6 +794,9 @@ public sealed class LanSyncService
         if (counterId is not { } cid) return;
         var counter = db.Counters.FirstOrDefault(x => x.CounterId == cid);
         if (counter == null) return;
+        var renamed = serverInvoice.IndexOf("-CT-", StringComparison.Ordinal);
+        if (renamed >= 0)
+            serverInvoice = serverInvoice[..renamed];
         var dash = serverInvoice.LastIndexOf('-');
         if (dash < 0) return;
         if (int.TryParse(serverInvoice[(dash + 1)..], out var seq))

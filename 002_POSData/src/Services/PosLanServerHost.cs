@@ -107,7 +107,8 @@ public sealed class PosLanServerHost : IDisposable
                 var l = new TcpListener(IPAddress.Any, port);
                 l.Start();
                 listener = l;
-                _acceptTasks.Add(Task.Run(() => AcceptLoopAsync(l, _cts!.Token)));
+                var ct = _cts!.Token;
+                _acceptTasks.Add(Task.Run(() => AcceptLoopAsync(l, ct)));
                 return true;
             }
             catch (Exception ex)
@@ -352,7 +353,7 @@ public sealed class PosLanServerHost : IDisposable
             return false;
         try
         {
-            var enc = Encoding.UTF8.GetString(raw[bodyStart..]);
+            var enc = Encoding.Latin1.GetString(raw[bodyStart..]);
             var pos = 0;
             while (pos < enc.Length)
             {
@@ -382,8 +383,8 @@ public sealed class PosLanServerHost : IDisposable
     {
         if (bodyBytes.Length == 0)
             return null;
-        var enc = Encoding.UTF8.GetString(bodyBytes);
-        var outStr = new List<string>();
+        var enc = Encoding.Latin1.GetString(bodyBytes);
+        var outBytes = new List<byte>();
         var pos = 0;
         while (pos < enc.Length)
         {
@@ -398,7 +399,7 @@ public sealed class PosLanServerHost : IDisposable
             // chunk was decoded, the undecoded text is returned.
             if (chunkLen == 0 || pos + chunkLen > enc.Length)
                 break;
-            outStr.Add(enc.Substring(pos, chunkLen));
+            outBytes.AddRange(bodyBytes.Slice(pos, chunkLen));
             pos += chunkLen;
             if (pos < enc.Length && enc[pos] == '\r')
                 pos++;
@@ -406,7 +407,7 @@ public sealed class PosLanServerHost : IDisposable
                 pos++;
         }
 
-        return outStr.Count > 0 ? string.Concat(outStr) : enc;
+        return outBytes.Count > 0 ? Encoding.UTF8.GetString(CollectionsMarshal.AsSpan(outBytes)) : Encoding.UTF8.GetString(bodyBytes);
     }
 
     private static void WriteJson(NetworkStream stream, string json)
