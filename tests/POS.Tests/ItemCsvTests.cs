@@ -113,5 +113,16 @@ public class ItemCsvTests
         Assert.True(cat.SeedPharmacyCatalog(true).Success);
         Assert.Equal(8, cat.GetItems().Count);
         Assert.Equal("Povidone Iodine 10% Solution 100ml", cat.FindByBarcodeOrCode("PH0008")?.ItemName);
+
+        // A catalogue in Assets comes first: codes keep their leading zeros and letters, "12.0" is 12.
+        var assets = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Assets"));
+        try
+        {
+            File.WriteAllText(Path.Combine(assets.FullName, "pharmacy-items.csv"), "id,barcode,ITEM_NAME,purchaseprice,Sale price\n00420,1E5,Zinc Tablet,8.0,12.0\n");
+            Assert.True(cat.SeedPharmacyCatalog(true).Success);
+            var zinc = cat.FindByBarcodeOrCode("00420");
+            Assert.Equal(("00420", "1E5", 8m, 12m), (zinc?.ItemCode, zinc?.Barcode, zinc?.BuyPrice, zinc?.SalePrice));
+        }
+        finally { assets.Delete(true); }
     }
 }

@@ -316,9 +316,8 @@ public sealed class CatalogService
             item.ItemCode = code;
         }
         using var db = _factory.CreateDbContext();
-        // The duplicate check compares ItemCode exactly as given. The untrimmed code is checked,
-        // while an existing row is saved with the trimmed code.
-        if (db.Items.Any(x => x.ItemCode == item.ItemCode && x.ItemId != item.ItemId))
+        // The duplicate check compares the trimmed code, the one an existing row is saved with.
+        if (db.Items.Any(x => x.ItemCode == item.ItemCode.Trim() && x.ItemId != item.ItemId))
             return ServiceResult.Fail("Item code already exists.");
         var isNew = item.ItemId == 0;
         if (item.ItemId == 0)
@@ -1035,9 +1034,10 @@ public sealed class CatalogService
         var t = (value ?? "").Trim();
         // Whole numbers written as decimals are reduced to their integer text, so "1234.0" becomes
         // "1234". A spreadsheet export that turns codes into numbers then still yields a clean
-        // code.
-        if (decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out var n) && n == decimal.Truncate(n))
-            return decimal.Truncate(n).ToString();
+        // code, while other text ("00123", "1E5") is kept as written.
+        var dot = t.IndexOf('.');
+        if (dot > 0 && t[..dot].All(char.IsAsciiDigit) && t[(dot + 1)..].All(c => c == '0'))
+            return t[..dot];
         return t;
     }
 

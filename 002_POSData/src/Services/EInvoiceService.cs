@@ -452,10 +452,11 @@ public sealed class EInvoiceService
         // case too.
         config ??= db.Configurations.First();
 
-        // Include Failed rows so "Resend Now" can retry them.
+        // Include Failed rows so "Resend Now" can retry them. Rows tried least come first, so
+        // rows that keep failing cannot fill every batch ahead of new ones.
         var pending = db.EInvoiceQueues
             .Where(x => x.Status == EInvoiceStatus.Pending || x.Status == EInvoiceStatus.Failed)
-            .OrderBy(x => x.CreatedAt)
+            .OrderBy(x => x.AttemptCount).ThenBy(x => x.CreatedAt)
             .Take(50)
             .ToList();
 
