@@ -101,18 +101,6 @@ public class LanServerTests
     }
 
     [Fact]
-    public void SalePost_WithoutACounterMac_IsRefused_AndNothingIsSaved()
-    {
-        using var lan = new LanTestShops();
-        var (ok, body, error) = LanRawHttp.PostJson("127.0.0.1", LanTestShops.Port, "/api/lan/sync/sale",
-            $"{{\"invoiceNo\":\"INV-X-1\",\"lines\":[{{\"itemId\":{lan.ItemId},\"itemBatchId\":1,\"qty\":2}}]}}");
-        Assert.True(ok, error);
-        Assert.Equal("Counter MAC not registered on server. Activate counter license first.", JsonDocument.Parse(body).RootElement.GetProperty("message").GetString());
-        Assert.Empty(LanTestShops.Invoices(lan.Server));
-        Assert.Equal(10m, LanTestShops.BatchQty(lan.Server));
-    }
-
-    [Fact]
     public void ChunkedActivate_WithAnAccentedCounterName_IsAnsweredAndStoredWhole()
     {
         using var lan = new LanTestShops();

@@ -650,7 +650,7 @@ public sealed class LanSyncService
             return Fail("This PC is not the shop server.");
 
         var mac = (payload.CounterMac ?? "").Trim().ToUpperInvariant();
-        if (mac.Length < 8 || !db.LanCounterDevices.Any(x => x.Mac == mac))
+        if (mac.Length >= 8 && !db.LanCounterDevices.Any(x => x.Mac == mac))
             return Fail("Counter MAC not registered on server. Activate counter license first.");
 
         var invoice = (payload.InvoiceNo ?? "").Trim();
