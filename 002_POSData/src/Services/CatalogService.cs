@@ -1095,7 +1095,7 @@ public sealed class CatalogService
     /// culture, so a comma decimal such as "1,5" is not read as 15. A blank cell fails both and
     /// leaves the existing value unchanged.
     /// </summary>
-    private static bool TryMoney(string text, out decimal value) =>
+    internal static bool TryMoney(string text, out decimal value) =>
         decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value) ||
         decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value);
 

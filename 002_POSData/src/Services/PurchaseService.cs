@@ -396,10 +396,9 @@ namespace POS.Data.Services
                     result.Skipped++;
                     continue;
                 }
-                // Invariant culture is tried first, without thousands separators, then the user's
-                // culture, so both "1.5" and locale forms such as "1,5" are accepted.
-                if (!decimal.TryParse(qtyText, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var qty) &&
-                    !decimal.TryParse(qtyText, NumberStyles.Any, CultureInfo.CurrentCulture, out qty))
+                // Read as the item CSV reads numbers, so both "1.5" and locale forms such as "1,5"
+                // are accepted.
+                if (!CatalogService.TryMoney(qtyText, out var qty))
                 {
                     result.Skipped++;
                     result.Errors.Add($"Row {line}: invalid Qty.");
@@ -430,8 +429,7 @@ namespace POS.Data.Services
                 var buyText = CsvFile.Cell(row, "BuyPrice", "Buy", "Cost", "Rate");
                 var buy = item.BuyPrice;
                 if (!string.IsNullOrWhiteSpace(buyText) &&
-                    !decimal.TryParse(buyText, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out buy) &&
-                    !decimal.TryParse(buyText, NumberStyles.Any, CultureInfo.CurrentCulture, out buy))
+                    !CatalogService.TryMoney(buyText, out buy))
                 {
                     result.Errors.Add($"Row {line}: invalid BuyPrice — using catalog buy price.");
                     buy = item.BuyPrice;

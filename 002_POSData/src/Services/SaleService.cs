@@ -364,8 +364,7 @@ public sealed class SaleService
         };
 
         var config = db.Configurations.First();
-        var returnedBefore = db.SaleReturnDetails
-            .Where(x => db.SaleReturns.Any(r => r.SaleReturnId == x.SaleReturnId && r.SaleId == saleId))
+        var returnedBefore = db.SaleReturns.Where(r => r.SaleId == saleId).SelectMany(r => r.Details)
             .AsEnumerable().GroupBy(x => x.ItemId).ToDictionary(g => g.Key, g => g.Sum(x => x.Qty));
         decimal Returned(int itemId) => returnedBefore.GetValueOrDefault(itemId) + ret.Details.Where(x => x.ItemId == itemId).Sum(x => x.Qty);
 
@@ -541,19 +540,20 @@ public sealed class SaleService
             var batch = db.ItemBatches.FirstOrDefault(x => x.ItemBatchId == id);
             if (batch is not null)
             {
-                foreach (var other in db.ItemBatches.Where(x => x.ItemId == itemId && x.ItemBatchId != id && x.Qty > 0)
-                             .OrderBy(x => x.ExpiryDate ?? DateTime.MaxValue).ToList())
-                {
-                    var take = Math.Min(other.Qty, qty - Math.Max(0, batch.Qty));
-                    if (take <= 0) break;
-                    other.Qty -= take;
-                    qty -= take;
-                    db.StockTransactions.Add(new StockTransaction
+                if (batch.Qty < qty)
+                    foreach (var other in db.ItemBatches.Where(x => x.ItemId == itemId && x.ItemBatchId != id && x.Qty > 0)
+                                 .OrderBy(x => x.ExpiryDate ?? DateTime.MaxValue).ToList())
                     {
-                        Date = DateTime.Now, ItemId = itemId, ItemBatchId = other.ItemBatchId,
-                        TransactionType = TransactionType.Sales, ReferenceId = saleId, QtyOut = take, Rate = rate
-                    });
-                }
+                        var take = Math.Min(other.Qty, qty - Math.Max(0, batch.Qty));
+                        if (take <= 0) break;
+                        other.Qty -= take;
+                        qty -= take;
+                        db.StockTransactions.Add(new StockTransaction
+                        {
+                            Date = DateTime.Now, ItemId = itemId, ItemBatchId = other.ItemBatchId,
+                            TransactionType = TransactionType.Sales, ReferenceId = saleId, QtyOut = take, Rate = rate
+                        });
+                    }
                 batch.Qty -= qty;
             }
         }
