@@ -5,7 +5,7 @@ using POS.Data.Services;
 
 namespace POS.Tests;
 
-/// <summary>Job 19 and the cloud sync page (W4-W7) against the stand-in's cloud store.</summary>
+/// <summary>Cloud sync, and the calls of the cloud sync page, against the stand-in's cloud store.</summary>
 public class CloudSyncTests
 {
     private const string Mobile = "01711000000";
@@ -230,7 +230,7 @@ public class CloudSyncTests
         Assert.Equal(Uploaded, sync.TryAutoUpload(cfg).Message);
         Assert.Equal(UpToDate, sync.TryAutoUpload(setup.GetConfiguration()).Message);
 
-        // W4: the page refreshes the flag from the server, which answers "online sync off".
+        // The cloud sync page refreshes the flag from the server, which answers "online sync off".
         setup.RefreshOnlineSyncFromServer(force: true);
         cfg = setup.GetConfiguration();
         Assert.Equal((false, false), (cfg.LicenseOnlineSyncEnabled, cfg.CloudAutoUploadEnabled));

@@ -3,7 +3,7 @@ using POS.Data.Services;
 
 namespace POS.Tests;
 
-/// <summary>Job 3: the licence calls against the stand-in, which always refuses.</summary>
+/// <summary>The licence calls against the stand-in, which always refuses.</summary>
 public class LicenseTests
 {
     private const string Mobile = "01711000000";

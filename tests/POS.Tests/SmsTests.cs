@@ -2,7 +2,7 @@ using POS.Data.Services;
 
 namespace POS.Tests;
 
-/// <summary>Job 17, SMS part: the ready SMS queued by MarkReady and sent by SyncPendingSms to the SMS queue.</summary>
+/// <summary>Tailoring's ready SMS queued by MarkReady and sent by SyncPendingSms to the SMS queue.</summary>
 public class SmsTests
 {
     private static int ReadyForDelivery(TailorService tailor, string name, string mobile)
