@@ -1,6 +1,5 @@
 using POS.Core.Entities;
 using POS.Core.Enums;
-using POS.Core.Helpers;
 using POS.Core.Licensing;
 using POS.Core.Models;
 using Microsoft.EntityFrameworkCore;

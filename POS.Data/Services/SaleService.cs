@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using POS.Core.Entities;
 using POS.Core.Enums;
-using POS.Core.Helpers;
 using POS.Core.Licensing;
 using POS.Core.Models;
 

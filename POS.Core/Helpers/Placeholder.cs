@@ -1,3 +1,0 @@
-namespace POS.Core.Helpers;
-
-internal static class NamespaceAnchor { }
