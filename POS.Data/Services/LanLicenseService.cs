@@ -38,7 +38,7 @@ public sealed class LanLicenseService
                 success = true,
                 service = "MyShopPOS-LAN-v2",
                 lanLicense = true,
-                lanEngine = 3,
+                lanEngine = PosLanServerHost.LanEngineVersion,
                 posBuild = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString()
             });
         }

@@ -43,17 +43,17 @@ public static class LanRawHttp
             if (raw.Length == 0)
                 return (false, "", "Empty response from server.");
 
-            var headerText = Encoding.UTF8.GetString(raw);
-            var headerEnd = headerText.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            var responseText = Encoding.UTF8.GetString(raw);
+            var headerEnd = responseText.IndexOf("\r\n\r\n", StringComparison.Ordinal);
             if (headerEnd < 0)
-                return (false, headerText, "Bad HTTP response (no headers).");
+                return (false, responseText, "Bad HTTP response (no headers).");
 
-            var statusLine = headerText.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
+            var statusLine = responseText.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
             var bodyStart = headerEnd + 4;
             var bodySlice = raw.AsSpan(bodyStart);
-            var body = ExtractBody(headerText[..headerEnd], bodySlice);
+            var body = ExtractBody(responseText[..headerEnd], bodySlice);
             if (body == null)
-                return (false, headerText, "Could not read response body.");
+                return (false, responseText, "Could not read response body.");
 
             var ok = statusLine.Contains(" 200 ", StringComparison.Ordinal);
             return (ok, body, ok ? null : statusLine.Trim());
@@ -112,17 +112,17 @@ public static class LanRawHttp
 
     private static (bool Ok, string Body, string? Error) ParseHttpResponse(byte[] raw)
     {
-        var headerText = Encoding.UTF8.GetString(raw);
-        var headerEnd = headerText.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+        var responseText = Encoding.UTF8.GetString(raw);
+        var headerEnd = responseText.IndexOf("\r\n\r\n", StringComparison.Ordinal);
         if (headerEnd < 0)
-            return (false, headerText, "Bad HTTP response (no headers).");
+            return (false, responseText, "Bad HTTP response (no headers).");
 
-        var statusLine = headerText.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
+        var statusLine = responseText.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
         var bodyStart = headerEnd + 4;
         var bodySlice = raw.AsSpan(bodyStart);
-        var body = ExtractBody(headerText[..headerEnd], bodySlice);
+        var body = ExtractBody(responseText[..headerEnd], bodySlice);
         if (body == null)
-            return (false, headerText, "Could not read response body.");
+            return (false, responseText, "Could not read response body.");
 
         var ok = statusLine.Contains(" 200 ", StringComparison.Ordinal);
         return (ok, body, ok ? null : statusLine.Trim());
@@ -139,15 +139,8 @@ public static class LanRawHttp
             try
             {
                 if (!stream.DataAvailable)
-                {
                     Thread.Sleep(25);
-                    if (!stream.DataAvailable)
-                        read = stream.Read(chunk, 0, chunk.Length);
-                    else
-                        read = stream.Read(chunk, 0, chunk.Length);
-                }
-                else
-                    read = stream.Read(chunk, 0, chunk.Length);
+                read = stream.Read(chunk, 0, chunk.Length);
             }
             catch (IOException)
             {
@@ -159,7 +152,7 @@ public static class LanRawHttp
             buffer.AddRange(chunk.AsSpan(0, read));
         }
 
-        return CollectionsMarshalEx.ToArray(buffer);
+        return buffer.ToArray();
     }
 
     private static string? ExtractBody(string headers, ReadOnlySpan<byte> bodyBytes)
@@ -181,15 +174,5 @@ public static class LanRawHttp
             return Encoding.UTF8.GetString(bodyBytes);
 
         return "";
-    }
-
-    private static class CollectionsMarshalEx
-    {
-        public static byte[] ToArray(List<byte> list)
-        {
-            var arr = new byte[list.Count];
-            list.CopyTo(arr, 0);
-            return arr;
-        }
     }
 }

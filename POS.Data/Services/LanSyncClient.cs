@@ -56,7 +56,7 @@ public static class LanSyncClient
     {
         // Called on every dashboard load: short timeouts so an offline server does not hang the counter.
         var (ok, body, _) = Get(config, "/api/lan/sync/dashboard", connectTimeoutMs: 1500, timeoutMs: 10000);
-        return ok ? LanSyncService.ParseDashboardJsonStatic(body) : null;
+        return ok ? LanSyncService.ParseDashboardJson(body) : null;
     }
 
     /// <summary>

@@ -99,7 +99,7 @@ public sealed class LanSyncService
         db.Payments.ExecuteDelete();
     }
 
-    public static DashboardSnapshot? ParseDashboardJsonStatic(string json)
+    public static DashboardSnapshot? ParseDashboardJson(string json)
     {
         try
         {
@@ -568,7 +568,7 @@ public sealed class LanSyncService
             if (existing == null)
             {
                 var keepServerId = !db.Users.AsNoTracking().Any(x => x.UserId == u.UserId);
-                var add = new User
+                var newUser = new User
                 {
                     UserId = keepServerId ? u.UserId : 0,
                     UserName = u.UserName,
@@ -580,9 +580,9 @@ public sealed class LanSyncService
                     IsActive = u.IsActive,
                     AllowMobileApp = u.AllowMobileApp,
                 };
-                db.Users.Add(add);
+                db.Users.Add(newUser);
                 db.SaveChanges();
-                ApplyUserMenuSlugs(db, add.UserId, u.MenuSlugs);
+                ApplyUserMenuSlugs(db, newUser.UserId, u.MenuSlugs);
             }
             else if (!existing.IsOwner)
             {
@@ -794,9 +794,9 @@ public sealed class LanSyncService
         if (counterId is not { } cid) return;
         var counter = db.Counters.FirstOrDefault(x => x.CounterId == cid);
         if (counter == null) return;
-        var renamed = serverInvoice.IndexOf("-CT-", StringComparison.Ordinal);
-        if (renamed >= 0)
-            serverInvoice = serverInvoice[..renamed];
+        var renameSuffix = serverInvoice.IndexOf("-CT-", StringComparison.Ordinal);
+        if (renameSuffix >= 0)
+            serverInvoice = serverInvoice[..renameSuffix];
         var dash = serverInvoice.LastIndexOf('-');
         if (dash < 0) return;
         if (int.TryParse(serverInvoice[(dash + 1)..], out var seq))

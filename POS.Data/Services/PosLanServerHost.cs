@@ -220,29 +220,29 @@ public sealed class PosLanServerHost : IDisposable
     /// <summary>Read full HTTP/1.x request (headers + Content-Length body, or chunked when CL=0).</summary>
     private static byte[]? ReadRequest(NetworkStream stream)
     {
-        var ms = new List<byte>(4096);
+        var received = new List<byte>(4096);
         var buf = new byte[4096];
         var headerEnd = -1;
 
         // Headers are read until the blank line or until 32 KiB arrive; with no terminator the raw
         // bytes are returned as they are.
-        while (headerEnd < 0 && ms.Count < 32 * 1024)
+        while (headerEnd < 0 && received.Count < 32 * 1024)
         {
             var n = stream.Read(buf, 0, buf.Length);
             if (n <= 0)
                 break;
-            ms.AddRange(buf.AsSpan(0, n));
+            received.AddRange(buf.AsSpan(0, n));
             // The whole buffer is decoded again after every read, so the header terminator is
             // found even when it is split across two reads.
-            headerEnd = Encoding.UTF8.GetString(CollectionsMarshal.AsSpan(ms)).IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            headerEnd = Encoding.UTF8.GetString(CollectionsMarshal.AsSpan(received)).IndexOf("\r\n\r\n", StringComparison.Ordinal);
         }
 
-        if (ms.Count == 0)
+        if (received.Count == 0)
             return null;
         if (headerEnd < 0)
-            return ms.ToArray();
+            return received.ToArray();
 
-        var headerText = Encoding.UTF8.GetString(CollectionsMarshal.AsSpan(ms)[..headerEnd]);
+        var headerText = Encoding.UTF8.GetString(CollectionsMarshal.AsSpan(received)[..headerEnd]);
         // A client that sent Expect: 100-continue waits for this interim reply before sending its
         // body; without it the body read below would stall until timeout.
         if (headerText.Contains("Expect: 100-continue", StringComparison.OrdinalIgnoreCase))
@@ -270,13 +270,13 @@ public sealed class PosLanServerHost : IDisposable
             // The Content-Length body is read under a 12 s wall-clock limit and the 32 KiB cap, so
             // a short or stalled body returns what has arrived instead of blocking.
             var bodyDeadline = Environment.TickCount64 + 12000;
-            while (ms.Count - bodyStart < contentLength && ms.Count < 32 * 1024 && Environment.TickCount64 < bodyDeadline)
+            while (received.Count - bodyStart < contentLength && received.Count < 32 * 1024 && Environment.TickCount64 < bodyDeadline)
             {
                 if (stream.DataAvailable)
                 {
                     var n = stream.Read(buf, 0, buf.Length);
                     if (n <= 0) break;
-                    ms.AddRange(buf.AsSpan(0, n));
+                    received.AddRange(buf.AsSpan(0, n));
                 }
                 else
                     Thread.Sleep(5);
@@ -284,27 +284,27 @@ public sealed class PosLanServerHost : IDisposable
         }
         else if (chunked)
         {
-            while (!HasChunkedBodyComplete(CollectionsMarshal.AsSpan(ms), bodyStart) && ms.Count < 32 * 1024)
+            while (!HasChunkedBodyComplete(CollectionsMarshal.AsSpan(received), bodyStart) && received.Count < 32 * 1024)
             {
                 var n = stream.Read(buf, 0, buf.Length);
                 if (n <= 0)
                     break;
-                ms.AddRange(buf.AsSpan(0, n));
+                received.AddRange(buf.AsSpan(0, n));
             }
         }
         else
         {
             // With no length and no chunking, only bytes already waiting are taken, up to about
             // 512 body bytes, so a bodiless GET is answered at once.
-            while (stream.DataAvailable && ms.Count - bodyStart < 512 && ms.Count < 32 * 1024)
+            while (stream.DataAvailable && received.Count - bodyStart < 512 && received.Count < 32 * 1024)
             {
                 var n = stream.Read(buf, 0, buf.Length);
                 if (n <= 0) break;
-                ms.AddRange(buf.AsSpan(0, n));
+                received.AddRange(buf.AsSpan(0, n));
             }
         }
 
-        return CollectionsMarshal.AsSpan(ms).ToArray();
+        return received.ToArray();
     }
 
     private static (string method, string path, string? body) ParseHttp(byte[] raw)
@@ -353,24 +353,24 @@ public sealed class PosLanServerHost : IDisposable
             return false;
         try
         {
-            var enc = Encoding.Latin1.GetString(raw[bodyStart..]);
+            var text = Encoding.Latin1.GetString(raw[bodyStart..]);
             var pos = 0;
-            while (pos < enc.Length)
+            while (pos < text.Length)
             {
-                var lineEnd = enc.IndexOf('\n', pos);
+                var lineEnd = text.IndexOf('\n', pos);
                 if (lineEnd < 0)
                     return false;
-                var sizeText = enc[pos..lineEnd].TrimEnd('\r');
+                var sizeText = text[pos..lineEnd].TrimEnd('\r');
                 if (!int.TryParse(sizeText, System.Globalization.NumberStyles.HexNumber, null, out var chunkLen))
                     return false;
                 if (chunkLen == 0)
-                    return lineEnd + 1 <= enc.Length;
+                    return lineEnd + 1 <= text.Length;
                 pos = lineEnd + 1 + chunkLen;
                 // The CRLF after a chunk's data is optional here, so bodies using a bare LF still
                 // parse.
-                if (pos + 1 < enc.Length && enc[pos] == '\r')
+                if (pos + 1 < text.Length && text[pos] == '\r')
                     pos++;
-                if (pos < enc.Length && enc[pos] == '\n')
+                if (pos < text.Length && text[pos] == '\n')
                     pos++;
             }
         }
@@ -383,27 +383,27 @@ public sealed class PosLanServerHost : IDisposable
     {
         if (bodyBytes.Length == 0)
             return null;
-        var enc = Encoding.Latin1.GetString(bodyBytes);
+        var text = Encoding.Latin1.GetString(bodyBytes);
         var outBytes = new List<byte>();
         var pos = 0;
-        while (pos < enc.Length)
+        while (pos < text.Length)
         {
-            var lineEnd = enc.IndexOf('\n', pos);
+            var lineEnd = text.IndexOf('\n', pos);
             if (lineEnd < 0)
                 break;
-            var sizeText = enc[pos..lineEnd].TrimEnd('\r');
+            var sizeText = text[pos..lineEnd].TrimEnd('\r');
             if (!int.TryParse(sizeText, System.Globalization.NumberStyles.HexNumber, null, out var chunkLen))
                 break;
             pos = lineEnd + 1;
             // Decoding stops at the terminal chunk or at a chunk that runs past the data; if no
             // chunk was decoded, the undecoded text is returned.
-            if (chunkLen == 0 || pos + chunkLen > enc.Length)
+            if (chunkLen == 0 || pos + chunkLen > text.Length)
                 break;
             outBytes.AddRange(bodyBytes.Slice(pos, chunkLen));
             pos += chunkLen;
-            if (pos < enc.Length && enc[pos] == '\r')
+            if (pos < text.Length && text[pos] == '\r')
                 pos++;
-            if (pos < enc.Length && enc[pos] == '\n')
+            if (pos < text.Length && text[pos] == '\n')
                 pos++;
         }
 
