@@ -127,13 +127,12 @@ public sealed class EInvoiceService
         if (!IsActive(config)) return;
 
         // One queue row per sale: a second completion call for the same SaleId is ignored.
-        var exists = db.EInvoiceQueues.Any(x => x.SaleId == saleId);
-        if (exists) return;
+        if (db.EInvoiceQueues.Any(x => x.SaleId == saleId)) return;
 
         var sale = db.Sales.Include(x => x.Details).ThenInclude(x => x.Item)
             .Include(x => x.Customer).FirstOrDefault(x => x.SaleId == saleId);
         // Only sales whose status is Completed are queued; a missing sale is skipped silently.
-        if (sale == null || sale.Status != POS.Core.Enums.SaleStatus.Completed) return;
+        if (sale == null || sale.Status != SaleStatus.Completed) return;
 
         // Every queued sale uses the same fixed buyer name and TIN, so each row is recorded as a
         // sale to the general public.
@@ -273,11 +272,11 @@ public sealed class EInvoiceService
         // Order matters: a real Validated status wins, sandbox mode wins over Rejected/Failed, and
         // anything else not Rejected reads "FAILED", including Pending.
         var statusLabel    = validated ? "VALIDATED" : sandbox ? "SANDBOX (local)" : row.Status == EInvoiceStatus.Rejected ? "REJECTED" : "FAILED";
-        var base_          = sandbox ? "https://preprod.myinvois.hasil.gov.my" : "https://myinvois.hasil.gov.my";
+        var portalBase     = sandbox ? "https://preprod.myinvois.hasil.gov.my" : "https://myinvois.hasil.gov.my";
         // The QR code carries a portal link only when there is a number to point at; otherwise it
         // shows the error or status text.
         var qrText         = validated || sandbox
-                             ? $"{base_}/{uuid}"
+                             ? $"{portalBase}/{uuid}"
                              : (row.ErrorMessage ?? statusLabel);
 
         return new EInvoicePrintModel

@@ -204,7 +204,7 @@ public sealed class LoyaltyService
             return null;
         }
 
-        var customerId = sale.CustomerId!.Value;
+        var customerId = sale.CustomerId.Value;
         var balance = UnexpiredBalance(db.LoyaltyPointEntries
             .Where(x => x.CustomerId == customerId)
             .AsEnumerable(), DateTime.Now);
@@ -222,8 +222,8 @@ public sealed class LoyaltyService
 
         // Points are earned only on what is left after the point discount. Example: base 1000,
         // redeem discount 50, PointPerAmount 100 gives floor(950 / 100) = 9 points.
-        var allocatedPromo = Math.Max(0, baseBeforeLoyalty - redeemAmt);
-        sale.LoyaltyPointsEarned = CalculateEarn(allocatedPromo, program);
+        var earnBase = Math.Max(0, baseBeforeLoyalty - redeemAmt);
+        sale.LoyaltyPointsEarned = CalculateEarn(earnBase, program);
         return null;
     }
 

@@ -89,8 +89,7 @@ public static class PromotionCalculator
             // The tag ties a free line to its promotion, source item and free item, so a free line
             // already in the cart is not added again.
             var promoTag = $"BG:{pp.PromotionId}:{line.ItemId}:{freeItemId}";
-            var already = cart.Any(x => x.IsAutoPromotionLine && x.ItemId == freeItemId && x.LineDescription == promoTag);
-            if (already)
+            if (cart.Any(x => x.IsAutoPromotionLine && x.ItemId == freeItemId && x.LineDescription == promoTag))
                 continue;
 
             free.Add(new CartLine

@@ -274,7 +274,7 @@ public sealed class TailorService
         // an empty string before trimming.
         var valueMap = fields
             .GroupBy(x => x.TailorFieldId)
-            .ToDictionary(x => x.Key, x => ((x.Last().Value ?? "") + "").Trim());
+            .ToDictionary(x => x.Key, x => (x.Last().Value ?? "").Trim());
 
         // Only active required fields are checked. Values for unknown or inactive field ids are
         // dropped when the order rows are built below.
@@ -569,8 +569,6 @@ public sealed class TailorService
                 row.Error = null;
                 synced++;
             }
-            else if (res.Reached)
-                row.Error = res.Message;
             else
                 row.Error = res.Message;
         }
