@@ -179,7 +179,7 @@ public static class SyncServerClient
         public int LocalCustomerId { get; set; }
         public int LocalTailorCategoryId { get; set; }
         public string OrderNo { get; set; } = "";
-        public System.DateTime? DeliveryDate { get; set; }
+        public DateTime? DeliveryDate { get; set; }
         public int Qty { get; set; } = 1;
         public decimal UnitPrice { get; set; }
         public decimal Total { get; set; }
@@ -187,8 +187,8 @@ public static class SyncServerClient
         public int Status { get; set; }
         public string Notes { get; set; }
         public DateTime CreatedAt { get; set; }
-        public System.DateTime? ReadyAt { get; set; }
-        public System.DateTime? DeliveredAt { get; set; }
+        public DateTime? ReadyAt { get; set; }
+        public DateTime? DeliveredAt { get; set; }
         public int? LocalCreatedBy { get; set; }
     }
 
@@ -427,7 +427,7 @@ public static class SyncServerClient
         var code = (int)statusCode;
         // A 413 is answered before the body is read, since a proxy rejecting the size returns its
         // own page rather than the server's JSON.
-        if (code == 413)
+        if (statusCode == HttpStatusCode.RequestEntityTooLarge)
         {
             return new SyncResult
             {
@@ -475,14 +475,13 @@ public static class SyncServerClient
         }
 
         // An HTML page here means something other than the sync API answered. A 500 gets a
-        // redeploy hint; any other code points at deployment and the per-shop sync setting. The
-        // '<' test already covers "<!".
-        if (trimmed.StartsWith('<') || trimmed.StartsWith("<!", StringComparison.Ordinal))
+        // redeploy hint; any other code points at deployment and the per-shop sync setting.
+        if (trimmed.StartsWith('<'))
         {
             return new SyncResult
             {
                 Success = false,
-                Message = code == 500
+                Message = statusCode == HttpStatusCode.InternalServerError
                     ? "Cloud server error (HTTP 500). Redeploy the latest LICENSE-ADMIN build and restart the app (schema patch runs on startup). Check server logs if it persists."
                     : "Cloud server did not return JSON (HTTP " + code + "). " +
                       "Deploy latest LICENSE-ADMIN and enable " +
@@ -499,14 +498,14 @@ public static class SyncServerClient
             var root = doc.RootElement;
             var success = root.TryGetProperty("success", out var successEl) &&
                           successEl.ValueKind == JsonValueKind.True;
-            string summary = root.TryGetProperty("message", out var messageEl) ? messageEl.GetString() : null;
+            string message = root.TryGetProperty("message", out var messageEl) ? messageEl.GetString() : null;
             DateTime? uploadedAt = null;
             if (root.TryGetProperty("uploadedAt", out var upEl) && upEl.TryGetDateTime(out var utc))
                 uploadedAt = utc;
-            if (!success && string.IsNullOrWhiteSpace(summary))
-                summary = $"Upload failed (HTTP {(int)statusCode}).";
+            if (!success && string.IsNullOrWhiteSpace(message))
+                message = $"Upload failed (HTTP {code}).";
 
-            return new SyncResult { Success = success, Message = summary, UploadedAt = uploadedAt };
+            return new SyncResult { Success = success, Message = message, UploadedAt = uploadedAt };
         }
         catch (JsonException)
         {
@@ -522,7 +521,7 @@ public static class SyncServerClient
         // Restore has no special 413 case: any HTML body, whatever the status, gets the same
         // deployment hint.
         var trimmed = text.TrimStart();
-        if (trimmed.StartsWith('<') || trimmed.StartsWith("<!", StringComparison.Ordinal))
+        if (trimmed.StartsWith('<'))
             return new RestorePayload { Success = false, Message = "Cloud server did not return JSON (HTTP " + (int)statusCode + "). Deploy latest LICENSE-ADMIN first." };
 
         try

@@ -1066,7 +1066,7 @@ public sealed class SyncService
             .Select(u => u.UserId + ":" + (u.IsActive ? "1" : "0") + (u.AllowMobileApp ? "1" : "0") + ":" + u.PasswordHash));
         // Every uploaded row goes into this hash, so an edit that keeps the counts and totals
         // above (a renamed customer, a corrected amount) still counts as a change.
-        var rows = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new object[]
+        var rowsHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new object[]
         {
             db.Companies.AsNoTracking().ToList(), db.Categories.AsNoTracking().ToList(), db.Brands.AsNoTracking().ToList(),
             db.Units.AsNoTracking().ToList(), db.Counters.AsNoTracking().ToList(), db.Customers.AsNoTracking().ToList(),
@@ -1104,7 +1104,7 @@ public sealed class SyncService
             co.NextInvoiceNo,
             co.InvoicePrefix ?? "",
             co.ShopName ?? "",
-            rows);
+            rowsHash);
     }
 
     internal static string Count<T>(IQueryable<T> q) => q.Count().ToString();
