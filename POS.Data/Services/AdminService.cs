@@ -103,8 +103,7 @@ public sealed class AdminService
 
         if (!string.IsNullOrWhiteSpace(mobile))
         {
-            var dupMobile = db.Users.Any(x => x.Mobile == mobile && x.UserId != user.UserId);
-            if (dupMobile)
+            if (db.Users.Any(x => x.Mobile == mobile && x.UserId != user.UserId))
                 return ServiceResult.Fail("Mobile already used by another user in this shop.");
         }
 
@@ -496,10 +495,10 @@ public sealed class AdminService
     /// <summary>Combined receivable / payable list used by dashboard due section.</summary>
     public List<(string Type, string Name, decimal Due)> Dues()
     {
-        var list = new List<(string, string, decimal)>();
+        var list = new List<(string Type, string Name, decimal Due)>();
         list.AddRange(CustomersWithDue().Select(x => ("Customer", x.Name, x.Due)));
         list.AddRange(SuppliersWithDue().Select(x => ("Supplier", x.Name, x.Due)));
-        return list.OrderBy(x => x.Item1).ThenBy(x => x.Item2).ToList();
+        return list.OrderBy(x => x.Type).ThenBy(x => x.Name).ToList();
     }
 
     /// <summary>

@@ -14,9 +14,9 @@ public partial class BackupPage : UserControl
     public BackupPage()
     {
         InitializeComponent();
-        DbText.Text = $"Database: {POS.Data.PosPaths.DatabaseFile}";
+        DbText.Text = $"Database: {PosPaths.DatabaseFile}";
         // With no saved backup path the box starts at a fixed default folder. The folder typed
-        // here is passed to Backup but not saved to config.
+        // here is passed to Backup, which keeps it as the saved backup path.
         FolderBox.Text = string.IsNullOrWhiteSpace(Session.Config.BackupPath)
             ? @"D:\POS Backup"
             : Session.Config.BackupPath;
