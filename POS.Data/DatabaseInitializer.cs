@@ -126,7 +126,7 @@ public static class DatabaseInitializer
         EnsureColumn(db, "Counters", "InvoiceYear", "INTEGER NOT NULL DEFAULT 0");
         // This runs right after the InvoiceCode, NextInvoiceNo and InvoiceYear columns exist,
         // because the repair reads them.
-        POS.Data.Services.CounterSaleService.RepairLegacyInvoiceCodes(db);
+        Services.CounterSaleService.RepairLegacyInvoiceCodes(db);
         EnsureColumn(db, "Configurations", "CloudAutoUploadEnabled", "INTEGER NOT NULL DEFAULT 0");
         EnsureColumn(db, "Configurations", "CloudAutoUploadIntervalMinutes", "INTEGER NOT NULL DEFAULT 15");
         EnsureColumn(db, "Configurations", "CloudAutoUploadUserName", "TEXT");
@@ -227,9 +227,9 @@ public static class DatabaseInitializer
     /// </summary>
     private static MenuCatalogOptions MenuOptionsFromConfig(AppConfiguration cfg) => new()
     {
-        Tailor = cfg.BusinessType == Core.Enums.BusinessType.Tailor,
-        Stock = Core.Enums.EnumText.TracksStock(cfg.StockMode),
-        Medicine = cfg.BusinessType is Core.Enums.BusinessType.Pharmacy or Core.Enums.BusinessType.MedicineShop,
+        Tailor = cfg.BusinessType == BusinessType.Tailor,
+        Stock = cfg.StockMode.TracksStock(),
+        Medicine = cfg.BusinessType is BusinessType.Pharmacy or BusinessType.MedicineShop,
         EInvoice = Services.EInvoiceService.IsActive(cfg),
         OnlineSync = cfg.LicenseOnlineSyncEnabled,
     };
@@ -312,10 +312,7 @@ public static class DatabaseInitializer
             // Permission rows refer to them.
             db.SaveChanges();
 
-            // This only names the hideCost argument below. Only the Cashier role is seeded with
-            // cost and profit hidden.
-            const bool HideCost = true;
-
+            // Only the Cashier role is seeded with cost and profit hidden.
             void Add(Role role, IEnumerable<string> modules, bool hideCost = false)
             {
                 foreach (var m in modules)
@@ -324,7 +321,7 @@ public static class DatabaseInitializer
 
             Add(admin, AllModules());
             Add(manager, new[] { "Dashboard", "Sale", "Purchase", "Inventory", "Reports", "Accounts", "Master", "Tailor" });
-            Add(cashier, new[] { "Dashboard", "Sale", "Tailor" }, hideCost: HideCost);
+            Add(cashier, new[] { "Dashboard", "Sale", "Tailor" }, hideCost: true);
             Add(store, new[] { "Dashboard", "Purchase", "Inventory", "Master" });
         }
 

@@ -43,8 +43,8 @@ namespace POS.Data
         /// </summary>
         public static void InitializeDatabase(this IServiceProvider services)
         {
-            using var scope = services.GetRequiredService<IDbContextFactory<PosDbContext>>().CreateDbContext();
-            DatabaseInitializer.EnsureCreated(scope);
+            using var db = services.GetRequiredService<IDbContextFactory<PosDbContext>>().CreateDbContext();
+            DatabaseInitializer.EnsureCreated(db);
         }
     }
 }

@@ -112,17 +112,17 @@ namespace POS.Data
             var cat = new TailorCategory { Name = name, SortOrder = sort, IsActive = true };
             // Number fields take sort orders 1..n in the order given and the remarks field takes n
             // + 1; Shirt has nine number fields, so Remarks gets sort order 10.
-            int fs = 1;
+            int fieldSort = 1;
             foreach (var f in numberFields)
-                cat.Fields.Add(new TailorField { Name = f.Name, FieldType = TailorFieldType.Number, IsRequired = f.Required, SortOrder = fs++, IsActive = true });
-            // fs was already advanced past the last number field by the post-increment, so no
+                cat.Fields.Add(new TailorField { Name = f.Name, FieldType = TailorFieldType.Number, IsRequired = f.Required, SortOrder = fieldSort++, IsActive = true });
+            // fieldSort was already advanced past the last number field by the post-increment, so no
             // extra step is needed here.
-            cat.Fields.Add(new TailorField { Name = remarks.Name, FieldType = TailorFieldType.Text, IsRequired = remarks.Required, SortOrder = fs, IsActive = true });
+            cat.Fields.Add(new TailorField { Name = remarks.Name, FieldType = TailorFieldType.Text, IsRequired = remarks.Required, SortOrder = fieldSort, IsActive = true });
 
             // Option sort orders restart at 1 per category, independent of field numbering.
-            int os = 1;
+            int optionSort = 1;
             foreach (var o in options)
-                cat.Options.Add(new TailorOption { Name = o.Name, Note = o.Note, SortOrder = os++, IsActive = true });
+                cat.Options.Add(new TailorOption { Name = o.Name, Note = o.Note, SortOrder = optionSort++, IsActive = true });
 
             // Adding the category also tracks its fields and options, so they are inserted with it
             // and linked to its key.

@@ -244,12 +244,11 @@ public sealed class CatalogService
     {
         if (supplierId <= 0) return new List<Item>();
         using var db = _factory.CreateDbContext();
-        var sid = supplierId;
         var bought = db.PurchaseDetails.AsNoTracking()
-            .Where(x => x.Purchase != null && x.Purchase.SupplierId == sid)
+            .Where(x => x.Purchase != null && x.Purchase.SupplierId == supplierId)
             .Select(x => x.ItemId);
         return db.Items.AsNoTracking()
-            .Where(x => x.IsActive && (x.DefaultSupplierId == sid || bought.Contains(x.ItemId)))
+            .Where(x => x.IsActive && (x.DefaultSupplierId == supplierId || bought.Contains(x.ItemId)))
             .OrderBy(x => x.ItemName)
             .ToList();
     }
@@ -320,7 +319,7 @@ public sealed class CatalogService
         if (db.Items.Any(x => x.ItemCode == item.ItemCode.Trim() && x.ItemId != item.ItemId))
             return ServiceResult.Fail("Item code already exists.");
         var isNew = item.ItemId == 0;
-        if (item.ItemId == 0)
+        if (isNew)
         {
             // A new item is added as it was passed in, so only Lhdn is normalised. Barcode and
             // name are not trimmed on this path.
@@ -439,35 +438,35 @@ public sealed class CatalogService
         SaveNamed(row, (db, x) =>
         {
             if (x.CategoryId == 0) db.Categories.Add(x);
-            else { var t = db.Categories.First(t => t.CategoryId == x.CategoryId); t.Code = x.Code; t.Name = x.Name; t.IsActive = x.IsActive; }
+            else { var stored = db.Categories.First(s => s.CategoryId == x.CategoryId); stored.Code = x.Code; stored.Name = x.Name; stored.IsActive = x.IsActive; }
         }, row.Name);
 
     public ServiceResult SaveBrand(Brand row) =>
         SaveNamed(row, (db, x) =>
         {
             if (x.BrandId == 0) db.Brands.Add(x);
-            else { var t = db.Brands.First(t => t.BrandId == x.BrandId); t.Code = x.Code; t.Name = x.Name; t.IsActive = x.IsActive; }
+            else { var stored = db.Brands.First(s => s.BrandId == x.BrandId); stored.Code = x.Code; stored.Name = x.Name; stored.IsActive = x.IsActive; }
         }, row.Name);
 
     public ServiceResult SaveUnit(Unit row) =>
         SaveNamed(row, (db, x) =>
         {
             if (x.UnitId == 0) db.Units.Add(x);
-            else { var t = db.Units.First(t => t.UnitId == x.UnitId); t.Code = x.Code; t.Name = x.Name; t.IsActive = x.IsActive; }
+            else { var stored = db.Units.First(s => s.UnitId == x.UnitId); stored.Code = x.Code; stored.Name = x.Name; stored.IsActive = x.IsActive; }
         }, row.Name);
 
     public ServiceResult SaveGeneric(Generic row) =>
         SaveNamed(row, (db, x) =>
         {
             if (x.GenericId == 0) db.Generics.Add(x);
-            else { var t = db.Generics.First(t => t.GenericId == x.GenericId); t.GenericCode = x.GenericCode; t.GenericName = x.GenericName; t.Description = x.Description; t.IsActive = x.IsActive; }
+            else { var stored = db.Generics.First(s => s.GenericId == x.GenericId); stored.GenericCode = x.GenericCode; stored.GenericName = x.GenericName; stored.Description = x.Description; stored.IsActive = x.IsActive; }
         }, row.GenericName);
 
     public ServiceResult SaveManufacturer(Manufacturer row) =>
         SaveNamed(row, (db, x) =>
         {
             if (x.ManufacturerId == 0) db.Manufacturers.Add(x);
-            else { var t = db.Manufacturers.First(t => t.ManufacturerId == x.ManufacturerId); t.Code = x.Code; t.Name = x.Name; t.IsActive = x.IsActive; }
+            else { var stored = db.Manufacturers.First(s => s.ManufacturerId == x.ManufacturerId); stored.Code = x.Code; stored.Name = x.Name; stored.IsActive = x.IsActive; }
         }, row.Name);
 
     public ServiceResult SaveSupplier(Supplier row)
@@ -527,32 +526,28 @@ public sealed class CatalogService
         var cleanName = (name ?? "").Trim();
         if (digits.Length < 8) return null;
         using var db = _factory.CreateDbContext();
-        if (digits.Length >= 8)
+        var existing = db.Customers.AsEnumerable()
+            .FirstOrDefault(x => DigitsOnly(x.Mobile) == digits);
+        if (existing != null)
         {
-            var existing = db.Customers.AsEnumerable()
-                .FirstOrDefault(x => DigitsOnly(x.Mobile) == digits);
-            if (existing != null)
-            {
-                // A customer who is found is turned active again, and renamed only when a
-                // non-blank name differs from the stored one, ignoring case.
-                existing.IsActive = true;
-                if (cleanName.Length > 0 && !string.Equals(existing.CustomerName, cleanName, StringComparison.OrdinalIgnoreCase))
-                    existing.CustomerName = cleanName;
-                db.SaveChanges();
-                return existing;
-            }
-            var row = new Customer
-            {
-                CustomerCode = NextCode(db.Customers.Select(x => x.CustomerCode), "CUS"),
-                CustomerName = cleanName.Length > 0 ? cleanName : digits,
-                Mobile = digits,
-                IsActive = true,
-            };
-            db.Customers.Add(row);
+            // A customer who is found is turned active again, and renamed only when a
+            // non-blank name differs from the stored one, ignoring case.
+            existing.IsActive = true;
+            if (cleanName.Length > 0 && !string.Equals(existing.CustomerName, cleanName, StringComparison.OrdinalIgnoreCase))
+                existing.CustomerName = cleanName;
             db.SaveChanges();
-            return row;
+            return existing;
         }
-        return null;
+        var row = new Customer
+        {
+            CustomerCode = NextCode(db.Customers.Select(x => x.CustomerCode), "CUS"),
+            CustomerName = cleanName.Length > 0 ? cleanName : digits,
+            Mobile = digits,
+            IsActive = true,
+        };
+        db.Customers.Add(row);
+        db.SaveChanges();
+        return row;
     }
 
     private static string DigitsOnly(string? value) =>
@@ -562,7 +557,7 @@ public sealed class CatalogService
         SaveNamed(row, (db, x) =>
         {
             if (x.RackId == 0) db.Racks.Add(x);
-            else { var t = db.Racks.First(t => t.RackId == x.RackId); t.Code = x.Code; t.Name = x.Name; t.IsActive = x.IsActive; }
+            else { var stored = db.Racks.First(s => s.RackId == x.RackId); stored.Code = x.Code; stored.Name = x.Name; stored.IsActive = x.IsActive; }
         }, row.Name);
 
     public ServiceResult SaveBin(Bin row)
@@ -617,7 +612,7 @@ public sealed class CatalogService
         var items = ProjectList(ListQuery(db, null, false).OrderBy(x => x.ItemName));
         var ids = items.Select(x => x.ItemId).ToList();
         var balances = SumItemBalances(db, ids);
-        var rows = items.Select(x => (IReadOnlyList<string>)new[]
+        var rows = items.Select(x => new[]
         {
             x.ItemCode, x.Barcode ?? "", x.ItemName,
             x.ItemType.ToString(), EnumText.Barcode(x.BarcodeType),
@@ -638,7 +633,6 @@ public sealed class CatalogService
         var rows = CsvFile.Read(csvText);
         if (rows.Count == 0)
         {
-            result.Skipped = 0;
             result.Errors.Add("CSV has no data rows. Use CSV Template first.");
             return result;
         }
@@ -663,10 +657,9 @@ public sealed class CatalogService
         var racks = db.Racks.ToList();
         var bins = db.Bins.ToList();
 
-        var itemSeq = NextNumeric(items.Select(x => x.ItemCode), "ITM");
+        var itemSeq = MaxNumericSuffix(items.Select(x => x.ItemCode), "ITM");
         var itemOpenings = new List<(Item Item, decimal Qty)>();
-        var trackStock = EnumText.TracksStock(
-            db.Configurations.AsNoTracking().Select(x => x.StockMode).First());
+        var trackStock = db.Configurations.AsNoTracking().Select(x => x.StockMode).First().TracksStock();
         for (var n = 0; n < rows.Count; n++)
         {
             // The row number as shown in the spreadsheet: data starts at index 0, and the header
@@ -853,12 +846,12 @@ public sealed class CatalogService
         {
             // Only rows whose item now has an id are passed on. The same item can appear more than
             // once if it was listed on several rows.
-            var soldIds = itemOpenings.Where(x => x.Item.ItemId > 0)
+            var openingBalances = itemOpenings.Where(x => x.Item.ItemId > 0)
                 .Select(x => (x.Item.ItemId, x.Qty)).ToList();
             // Opening balances need the item ids from the SaveChanges above, so this has to run
             // after it. The second save only happens when at least one balance was written.
             result.OpeningStockSet = _stock.ApplyOpeningBalances(
-                db, soldIds, null, result, "Item CSV opening");
+                db, openingBalances, null, result, "Item CSV opening");
             if (result.OpeningStockSet > 0) db.SaveChanges();
         }
 
@@ -1082,12 +1075,11 @@ public sealed class CatalogService
         return candidate;
     }
 
-    private static int NextNumeric(IEnumerable<string> existing, string prefix)
+    private static int MaxNumericSuffix(IEnumerable<string> existing, string prefix)
     {
-        var max = existing.Where(x => x.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+        return existing.Where(x => x.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             .Select(x => int.TryParse(x.Substring(prefix.Length), out var n) ? n : 0)
             .DefaultIfEmpty(0).Max();
-        return max;
     }
 
     /// <summary>
@@ -1122,7 +1114,7 @@ public sealed class CatalogService
 
     private static string NextCode(IQueryable<string> existing, string prefix)
     {
-        // The prefix match is case-sensitive here, unlike NextNumeric. A code with a non-numeric
+        // The prefix match is case-sensitive here, unlike MaxNumericSuffix. A code with a non-numeric
         // suffix counts as 0, so with CUS0007 as the highest, the next code is CUS0008.
         var max = existing.Where(x => x.StartsWith(prefix)).ToList()
             .Select(x => int.TryParse(x.Substring(prefix.Length), out var n) ? n : 0)

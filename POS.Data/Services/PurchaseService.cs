@@ -76,7 +76,7 @@ namespace POS.Data.Services
             using var db = _factory.CreateDbContext();
             var config = db.Configurations.First();
             var company = db.Companies.First();
-            if (!EnumText.TracksStock(config.StockMode))
+            if (!config.StockMode.TracksStock())
                 return ServiceResult.Fail("Purchase is available only when stock is tracked.");
 
             using var tx = db.Database.BeginTransaction();
@@ -217,7 +217,7 @@ namespace POS.Data.Services
             if (request.SupplierId is not > 0) return ServiceResult.Fail("Select a supplier.");
             using var db = _factory.CreateDbContext();
             var config = db.Configurations.First();
-            if (!EnumText.TracksStock(config.StockMode))
+            if (!config.StockMode.TracksStock())
                 return ServiceResult.Fail("Vendor return is available only when stock is tracked.");
 
             var pr = new PurchaseReturn
@@ -234,11 +234,10 @@ namespace POS.Data.Services
                 var item = db.Items.FirstOrDefault(x => x.ItemId == line.ItemId);
                 if (item is null) return ServiceResult.Fail("Item not found.");
 
-                var need = line.Qty;
                 // ConsumeStock lowers batch quantities on tracked entities. If a later line fails,
                 // the method returns before SaveChanges, and the disposed context drops those
                 // changes.
-                var consumed = ConsumeStock(db, item.ItemId, need, line.BatchNo);
+                var consumed = ConsumeStock(db, item.ItemId, line.Qty, line.BatchNo);
                 if (consumed is null) return ServiceResult.Fail($"Insufficient stock to return {item.ItemName}.");
 
                 foreach (var (batchId, qty) in consumed)
@@ -358,7 +357,7 @@ namespace POS.Data.Services
             }
 
             using var db = _factory.CreateDbContext();
-            if (!EnumText.TracksStock(db.Configurations.AsNoTracking().First().StockMode))
+            if (!db.Configurations.AsNoTracking().First().StockMode.TracksStock())
             {
                 result.Errors.Add("Purchase / GRN needs stock tracking enabled in Configuration.");
                 return result;
@@ -465,12 +464,11 @@ namespace POS.Data.Services
         {
             if (supplierId <= 0) return new List<Item>();
             using var db = _factory.CreateDbContext();
-            int sid = supplierId;
             var bought = db.PurchaseDetails.AsNoTracking()
-                .Where(x => x.Purchase != null && x.Purchase.SupplierId == sid)
+                .Where(x => x.Purchase != null && x.Purchase.SupplierId == supplierId)
                 .Select(x => x.ItemId);
             return db.Items.AsNoTracking()
-                .Where(x => x.IsActive && (x.DefaultSupplierId == sid || bought.Contains(x.ItemId)))
+                .Where(x => x.IsActive && (x.DefaultSupplierId == supplierId || bought.Contains(x.ItemId)))
                 .OrderBy(x => x.ItemName)
                 .ToList();
         }
