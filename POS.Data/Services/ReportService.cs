@@ -173,7 +173,7 @@ public sealed class ReportService
         var returnsTotal = returns.Sum(x => x.TotalAmount);
         var exp = db.Expenses.AsNoTracking().Where(x=>x.Date>=start && x.Date<end).Select(x=>x.Amount).ToList().Sum();
         var grossSales = sales.Sum(x => x.GrandTotal);
-        var costOfGoodsSold = sales.SelectMany(x => x.Details).ToList().Sum(x => x.Qty * x.CostRate);
+        var costOfGoodsSold = sales.SelectMany(x => x.Details).Sum(x => x.Qty * x.CostRate);
         var costOfGoodsReturned = returns.SelectMany(ret => ret.Details.Select(d =>
         {
             // The cost rate comes from the first line of the original sale with the same item. If
@@ -205,7 +205,7 @@ public sealed class ReportService
         using var db=_factory.CreateDbContext();
         return db.SaleDetails.Include(x=>x.Item).Include(x=>x.Sale).AsNoTracking()
             .Where(x=>x.Sale!=null && x.Sale.Status==SaleStatus.Completed && x.Sale.SaleDate>=from && x.Sale.SaleDate<to.Date.AddDays(1))
-            .ToList().GroupBy(x=>x.Item.ItemName).Select(g=>(g.Key,g.Sum(x=>x.Qty),g.Sum(x=>x.Amount),g.Sum(x=>x.Profit))).OrderByDescending(x=>x.Item3).ToList();
+            .ToList().GroupBy(x=>x.Item.ItemName).Select(g=>(item:g.Key,qty:g.Sum(x=>x.Qty),amount:g.Sum(x=>x.Amount),profit:g.Sum(x=>x.Profit))).OrderByDescending(x=>x.amount).ToList();
     }
     public List<ExpiryRow> Expiry(int days)
     {

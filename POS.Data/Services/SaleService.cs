@@ -480,8 +480,7 @@ public sealed class SaleService
 
         // With no counter, the company-wide sequence is used and is clamped to at least 1, so a
         // stored zero or negative value starts at 1.
-        var seqSource = counter?.NextInvoiceNo ?? Math.Max(company.NextInvoiceNo, 1);
-        var seq = Math.Max(seqSource, 1);
+        var seq = Math.Max(counter?.NextInvoiceNo ?? company.NextInvoiceNo, 1);
 
         string invoice;
         do

@@ -155,7 +155,7 @@ public sealed class StockService
 
         var ids = items.Select(x => x.ItemId).ToList();
         var bals = SumBalance(db, ids);
-        return items.Count(x => (bals.GetValueOrDefault(x.ItemId)) <= x.MinStock);
+        return items.Count(x => bals.GetValueOrDefault(x.ItemId) <= x.MinStock);
     }
 
     /// <summary>
@@ -423,12 +423,12 @@ public sealed class StockService
         IReadOnlyList<(int ItemId, decimal TargetQty)> rows,
         int? userId,
         ItemImportResult result,
-        string remarksPrefix)
+        string remarks)
     {
         var applied = 0;
         foreach (var (itemId, qty) in rows)
         {
-            if (ApplyOpeningBalance(db, itemId, qty, remarksPrefix ?? "", userId, out var err))
+            if (ApplyOpeningBalance(db, itemId, qty, remarks ?? "", userId, out var err))
                 applied++;
             else if (!string.IsNullOrWhiteSpace(err))
                 result.Errors.Add(err);
